@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.Customization;
-using Autodesk.AutoCAD.AcSeamless.Updates;
+using static Autodesk.AutoCAD.AcSeamless.Updates;
 
 namespace Autodesk.AutoCAD.AcSeamless
 {
@@ -23,7 +23,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             
             try
             {
-                Logger.Log(LogLevel.Debug, "[Seamless] Unmerging CUI...");
+                Logger.Log(Logger.LOGLEVEL.LOGDEBUG, "[Seamless] Unmerging CUI...");
                 var success = true;
 
                 var currentLocale = Utils.GetCurrentLocale();
@@ -70,7 +70,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                                     !taskFileName.Equals(string.Format("{0}.task", NativeMethods.UserData.GetProductName()?.ToLower())))
                                     )
                             {
-                                        Logger.Log(LogLevel.Trace, string.Format("Skipping unmerge for {0}", menuFile));
+                                        Logger.Log(Logger.LOGLEVEL.LOGTRACE, string.Format("Skipping unmerge for {0}", menuFile));
                                         continue;
                             }
                         }
@@ -86,7 +86,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                             // A failure does not stop later revisions; it only makes the overall
                             // result false.
                             success &= unmerger.RunUnmerge(menuFile, r,taskFileName);
-                            Logger.Log(LogLevel.Trace,  string.Format("Removed Update {0} from {1}", r, menuFile));
+                            Logger.Log(Logger.LOGLEVEL.LOGTRACE,  string.Format("Removed Update {0} from {1}", r, menuFile));
                         }
                     }
                 }
@@ -110,7 +110,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             CUI = new CustomizationSection(srcFile);
             if (CUI == null) return false;
 
-            Logger.Log(LogLevel.Debug, string.Format("[Seamless] Unmerging {0}...",srcFile));
+            Logger.Log(Logger.LOGLEVEL.LOGDEBUG, string.Format("[Seamless] Unmerging {0}...",srcFile));
             // Ribbon content goes before workspaces, and the file is saved only if all three steps
             // succeed, so a partial unmerge is never written.
             bool success =  RunUnmergeRibbonMenuItem(revertVersion,taskFileName);
@@ -151,7 +151,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                             item.Revision.SerializedUserVersion = aV;
                         }
 
-                        Logger.Log(LogLevel.Trace, string.Format("{0} of type {1} removed.", i.ElementID, i.GetType().ToString()));
+                        Logger.Log(Logger.LOGLEVEL.LOGTRACE, string.Format("{0} of type {1} removed.", i.ElementID, i.GetType().ToString()));
                     }
                     else
                     {
@@ -162,7 +162,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         if (i.Revision.SerializedUpdateVersion == 0)
                             i.Revision.SerializedUpdateType = UpdateType.UpdateType_None;
 
-                        Logger.Log(LogLevel.Trace, string.Format("{0} of type {1} version reverted to {2}.", i.ElementID, i.GetType().ToString(), i.Revision.SerializedUpdateVersion));
+                        Logger.Log(Logger.LOGLEVEL.LOGTRACE, string.Format("{0} of type {1} version reverted to {2}.", i.ElementID, i.GetType().ToString(), i.Revision.SerializedUpdateVersion));
                     }
                 }
 
@@ -196,7 +196,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         CUI.MenuGroup.RibbonRoot.RibbonTabSelectors.Remove((item as RibbonTabSelector));
 
 
-                    Logger.Log(LogLevel.Trace, string.Format("{0} of type {1} removed.", item.ElementID, item.GetType().ToString()));
+                    Logger.Log(Logger.LOGLEVEL.LOGTRACE, string.Format("{0} of type {1} removed.", item.ElementID, item.GetType().ToString()));
 
                 }
                 else
@@ -211,7 +211,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         item.Revision.SerializedUpdateSource = null;
                     }
 
-                    Logger.Log(LogLevel.Trace, string.Format("{0} of type {1} version reverted to {2}.", item.ElementID, item.GetType().ToString(), item.Revision.SerializedUpdateVersion));
+                    Logger.Log(Logger.LOGLEVEL.LOGTRACE, string.Format("{0} of type {1} version reverted to {2}.", item.ElementID, item.GetType().ToString(), item.Revision.SerializedUpdateVersion));
 
                 }
 

@@ -17,6 +17,22 @@ namespace Autodesk.AutoCAD.AcSeamless
         /// </summary>
         public static StringBuilder StringBuilderInst { get; set; }
 
+        /// <summary>
+        /// How much detail a message is; the level is the message's indent, so detail sits deeper.
+        /// </summary>
+        public enum LOGLEVEL
+        {
+            LOGERROR,
+            LOGWARNING,
+            LOGINFO,
+            LOGDEBUG,
+            LOGTRACE,
+        }
+
+        public static void Log(LOGLEVEL level, string s) => Log((int)level, s);
+
+        public static void LogAndAssert(LOGLEVEL level, string s) => LogAndAssert((int)level, s);
+
         public static void Log(int indentLevel, string s)
         {
 			if (StringBuilderInst == null)

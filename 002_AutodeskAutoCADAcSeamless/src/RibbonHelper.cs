@@ -77,7 +77,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
         public static List<CustomizationElement> RecurseCUIElements(CustomizationSection cui,
             Func<CustomizationElement, bool> func,
-            bool stopRecurseWhenTrue)
+            bool stopRecurseWhenTrue = false)
         {
             var updatedElements = new List<CustomizationElement>();
 

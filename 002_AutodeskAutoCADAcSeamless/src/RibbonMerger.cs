@@ -67,7 +67,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 }
                 // Nothing is written to disk before this point. Any exception earlier leaves
                 // dstFile untouched.
-                return (CUITarget.Save() ? CUIXMergeResult.SUCCESS : CUIXMergeResult.FAILED);
+                return (CUITarget.Save() ? CUIXMergeResult.OK : CUIXMergeResult.ERROR);
             }
             catch (Exception e)
             {

@@ -31,7 +31,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             }
 
             if (CUISource == null)
-                Logger.Log(Logger.MsgType.Error, "Invalid or missing CUI file");
+                Logger.Log(Logger.LOGLEVEL.LOGERROR, "Invalid or missing CUI file");
         }
 
         /// <summary>

@@ -22,7 +22,7 @@ namespace Autodesk.AutoCAD.AcSeamless
         {
             var prevVer = state.UpdatesPrevRevValue.Value;
             var currVer = state.UpdatesCurrRevValue.Value;
-            Logger.Log(Logging.Level.Info, $"\n[Updater] Using task file {taskFileName}, prev ver {prevVer.ToString()}, curr ver {currVer.ToString()}");
+            Logger.Log(Logger.LOGLEVEL.LOGINFO, $"\n[Updater] Using task file {taskFileName}, prev ver {prevVer.ToString()}, curr ver {currVer.ToString()}");
             string localFilePath = Path.Combine(HostApplicationServices.Current.RoamableRootFolder, taskFileName);
             var localTasks = SeamlessTasks.Parse(localFilePath);
             if (prevVer <= currVer)
@@ -35,7 +35,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 if (globalTasks == null || globalTasks.Tasks == null || globalTasks.Tasks.Length == 0)
                 {
                     tasksAreDifferent = false; // isn't a local update, but a explicit local task.
-                    Logger.Log(Logging.Level.Warning, $"Bad or missing global task file ({globalFileName})");
+                    Logger.Log(Logger.LOGLEVEL.LOGWARNING, $"Bad or missing global task file ({globalFileName})");
                 } else if (localTasks == null || localTasks.Tasks == null || localTasks.Tasks.Length == 0)
                 {
                     tasksAreDifferent = true; // copy over
@@ -51,7 +51,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                     // Only tasks not already recorded locally are run and appended, so a repeated
                     // start does not run a task twice.
                     var globalTasksList = SeamlessTasks.GetDiff(globalTasks, localTasks);
-                    Logger.Log(Logging.Level.Warning, $"Task Count: {globalTasksList.Tasks.Count()}");
+                    Logger.Log(Logger.LOGLEVEL.LOGWARNING, $"Task Count: {globalTasksList.Tasks.Count()}");
 
                     if(state.DoMerge)
                     {
@@ -83,23 +83,23 @@ namespace Autodesk.AutoCAD.AcSeamless
                                 newTasks.AddRange(globalTasksList.Tasks);
                                 localTasks.Tasks = newTasks.ToArray();
                                 SeamlessTasks.Write(localTasks, localFilePath);
-                                Logger.Log(Logging.Level.Warning, $"Added {globalTasksList.Tasks.Length} tasks to {localFilePath}");
+                                Logger.Log(Logger.LOGLEVEL.LOGWARNING, $"Added {globalTasksList.Tasks.Length} tasks to {localFilePath}");
                             }
                             else
                             {
                                 System.IO.File.Copy(globalFileName, localFilePath, true);
-                                Logger.Log(Logging.Level.Warning, $"Copied {globalFileName} -> {localFilePath}");
+                                Logger.Log(Logger.LOGLEVEL.LOGWARNING, $"Copied {globalFileName} -> {localFilePath}");
                             }
                         }
                         catch (Exception x)
                         {
-                            Logger.LogAndAssert(Logging.Level.Warning, $"Failed to copy local task file: " + x.ToString());
+                            Logger.LogAndAssert(Logger.LOGLEVEL.LOGWARNING, $"Failed to copy local task file: " + x.ToString());
                         }
                     }
                 }
                 else
                 {
-                    Logger.Log(Logging.Level.Warning, "No Updates or Updates already applied for user.");
+                    Logger.Log(Logger.LOGLEVEL.LOGWARNING, "No Updates or Updates already applied for user.");
                 }
                 // Set on an upgrade or same version, even when nothing was merged.
                 if (!Updates.CurrentUserFirstRunDone)
@@ -123,14 +123,14 @@ namespace Autodesk.AutoCAD.AcSeamless
                             System.IO.File.SetAttributes(localFilePath, System.IO.FileAttributes.Normal);
                         }
                         System.IO.File.Delete(localFilePath);
-                        Logger.Log(Logging.Level.Warning, $"Deleted {localFilePath} due to no task count");
+                        Logger.Log(Logger.LOGLEVEL.LOGWARNING, $"Deleted {localFilePath} due to no task count");
                     }
                     else
                     {
                         // remove some tasks
                         localTasks.Tasks = newTasks.ToArray();
                         SeamlessTasks.Write(localTasks, localFilePath);
-                        Logger.Log(Logging.Level.Warning, $"Removed {count} tasks from {localFilePath}");
+                        Logger.Log(Logger.LOGLEVEL.LOGWARNING, $"Removed {count} tasks from {localFilePath}");
                     }
                 }
                 // Runs on every downgrade, even when no local task file exists.

@@ -237,7 +237,7 @@ namespace Autodesk.AutoCAD.AcSeamless
         /// For writes, a missing key is created. For reads, a missing key gives null, as does an
         /// empty path.
         /// </summary>
-        public static RegistryKey OpenRegistry(string keyPath, bool forWrite, bool isHKLM=false)
+        public static RegistryKey OpenRegistry(string keyPath, bool forWrite = false, bool isHKLM=false)
         {
             if (string.IsNullOrEmpty(keyPath)) return null;
 

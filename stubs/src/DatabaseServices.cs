@@ -1,0 +1,49 @@
+// Stand-in for the host's database services (the host is the CAD program that loads the plug-ins).
+// Only the members that the parts call.
+using System;
+using System.Collections.Generic;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    /// <summary>A value passed from the host's script language, with its type code.</summary>
+    public struct TypedValue
+    {
+        public short TypeCode { get; }
+        public object Value { get; }
+
+        public TypedValue(int typeCode, object value)
+        {
+            TypeCode = (short)typeCode;
+            Value = value;
+        }
+    }
+
+    /// <summary>The argument list the host hands to a script-language function.</summary>
+    public sealed class ResultBuffer : IDisposable
+    {
+        private readonly List<TypedValue> values = new List<TypedValue>();
+
+        public ResultBuffer(params TypedValue[] values)
+        {
+            this.values.AddRange(values);
+        }
+
+        public TypedValue[] AsArray() => values.ToArray();
+        public void Dispose() { }
+    }
+
+    /// <summary>
+    /// The host's folders, product and registry root keys. The host (or whoever plays its part)
+    /// sets them before the plug-ins load. Registry keys have the form Root\ProdID:Lang.
+    /// </summary>
+    public class HostApplicationServices
+    {
+        public static HostApplicationServices Current { get; set; }
+
+        public string RoamableRootFolder { get; set; }
+        public string UserRegistryProductRootKey { get; set; }
+        public string MachineRegistryProductRootKey { get; set; }
+        public string Product { get; set; }
+        public string releaseMarketVersion { get; set; }
+    }
+}
