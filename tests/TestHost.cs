@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using Autodesk.AutoCAD.AcSeamless;
 using Autodesk.AutoCAD.CustomMigrator;
+using Microsoft.Win32;
 using Autodesk.AutoCAD.DatabaseServices;
 
 namespace Tests
@@ -33,10 +35,55 @@ namespace Tests
             };
             MigUtil.UserDataCacheFolder = Path.Combine(Folder, "UserDataCache");
             MigUtil.ProductLanguageFolder = "en-US";
+            Environment.SetEnvironmentVariable("ACUD_PRODUCT", "ACAD");
+            using (var profiles = Registry.CurrentUser.CreateSubKey(UserKey + @"\Profiles"))
+            {
+                profiles.SetValue("", "Default");
+                using (var general = profiles.CreateSubKey(@"Default\General Configuration"))
+                    general.SetValue("MenuFile", Path.Combine(UserSupport, "acad"));
+            }
+        }
+
+        /// <summary>The installed update, as the installer records it.</summary>
+        public void Install(int update, string highlightsFile)
+        {
+            using (var key = Registry.LocalMachine.CreateSubKey($@"{Root}\ACAD-8001\ProductInfo\HostStandIn 2025 Update {update}"))
+            {
+                key.SetValue("SPNum", update.ToString());
+                key.SetValue("HighlightsFile", highlightsFile);
+            }
+        }
+
+        /// <summary>The sessions started so far; more than one means the user's first run is done.</summary>
+        public void Sessions(int count)
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(UserKey + @"\MiniDump"))
+                key.SetValue("SessionStartCount", count);
+        }
+
+        /// <summary>The update state stored by the last session.</summary>
+        public void StoredRevisions(int previous, int current)
+        {
+            using (var key = Registry.CurrentUser.CreateSubKey(UpdateKey))
+            {
+                key.SetValue("PreviousRevision", previous.ToString());
+                key.SetValue("CurrentRevision", current.ToString());
+            }
+        }
+
+        public const string UpdateKey = Root + @"\Update\ACAD-8001";
+
+        /// <summary>Starts the plug-in the way su_reloadconfig does.</summary>
+        public AcSeamless StartPlugin()
+        {
+            var plugin = new AcSeamless { SeamlessState = AcSeamless.InitState.INIT_BY_COMMAND };
+            plugin.Initialize();
+            return plugin;
         }
 
         public void Dispose()
         {
+            AcSeamless.SeamlessObj?.Terminate();
             Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\HostStandIn", false);
             Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(@"Software\HostStandIn", false);
             HostApplicationServices.Current = null;

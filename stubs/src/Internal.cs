@@ -77,7 +77,7 @@ namespace Autodesk.AutoCAD.Internal
             if (split < 0)
                 return products;
             string root = rootKey.Substring(0, split);
-            using (var rootReg = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(root))
+            using (var rootReg = Autodesk.AutoCAD.Runtime.Registry.LocalMachine.OpenSubKey(root))
             {
                 if (rootReg == null)
                     return products;

@@ -85,7 +85,11 @@ namespace Autodesk.AutoCAD.Runtime
         public RegistryKey OpenSubKey(string name, bool writable) => Wrap(key.OpenSubKey(name, writable));
         public RegistryKey CreateSubKey(string name) => Wrap(key.CreateSubKey(name));
         public void DeleteSubKeyTree(string name) => key.DeleteSubKeyTree(name);
-        public string[] GetSubKeyNames() => key.GetSubKeyNames();
+        /// <summary>
+        /// Mono keeps key names in lower case; they are given in upper case, as the host's product
+        /// keys (e.g. ACAD-8001:409) are written. Key names are case-insensitive.
+        /// </summary>
+        public string[] GetSubKeyNames() => Array.ConvertAll(key.GetSubKeyNames(), name => name.ToUpperInvariant());
         public object GetValue(string name) => key.GetValue(name);
         public object GetValue(string name, object defaultValue) => key.GetValue(name, defaultValue);
 
