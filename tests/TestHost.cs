@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Autodesk.AutoCAD.AcSeamless;
-using Autodesk.AutoCAD.CustomMigrator;
 using Microsoft.Win32;
 using Autodesk.AutoCAD.DatabaseServices;
 
@@ -23,25 +22,8 @@ namespace Tests
 
         public TestHost()
         {
-            Directory.CreateDirectory(UserSupport);
+            HostApplicationServices.SetUp(Folder, UserKey);
             Directory.CreateDirectory(CachedSupport);
-            HostApplicationServices.Current = new HostApplicationServices
-            {
-                RoamableRootFolder = Path.Combine(Folder, "Roaming"),
-                UserRegistryProductRootKey = UserKey,
-                MachineRegistryProductRootKey = UserKey,
-                Product = "HostStandIn",
-                releaseMarketVersion = "2025",
-            };
-            MigUtil.UserDataCacheFolder = Path.Combine(Folder, "UserDataCache");
-            MigUtil.ProductLanguageFolder = "en-US";
-            Environment.SetEnvironmentVariable("ACUD_PRODUCT", "ACAD");
-            using (var profiles = Registry.CurrentUser.CreateSubKey(UserKey + @"\Profiles"))
-            {
-                profiles.SetValue("", "Default");
-                using (var general = profiles.CreateSubKey(@"Default\General Configuration"))
-                    general.SetValue("MenuFile", Path.Combine(UserSupport, "acad"));
-            }
         }
 
         /// <summary>The installed update, as the installer records it.</summary>

@@ -2,6 +2,9 @@
 // Only the members that the parts call.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using Autodesk.AutoCAD.CustomMigrator;
+using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
@@ -45,5 +48,34 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string MachineRegistryProductRootKey { get; set; }
         public string Product { get; set; }
         public string releaseMarketVersion { get; set; }
+
+        /// <summary>
+        /// What the host sets up when it starts: its folders under one data folder (Roaming with its
+        /// Support folder, UserDataCache), its product and registry key (Root\ProdID:Lang) with a
+        /// Default profile whose menu is Roaming\Support\acad, the migrator's folders, and the
+        /// running product's name (ACAD) for the native userdata library.
+        /// </summary>
+        public static void SetUp(string dataFolder, string productKey)
+        {
+            string roaming = Path.Combine(dataFolder, "Roaming");
+            Directory.CreateDirectory(Path.Combine(roaming, "Support"));
+            Current = new HostApplicationServices
+            {
+                RoamableRootFolder = roaming,
+                UserRegistryProductRootKey = productKey,
+                MachineRegistryProductRootKey = productKey,
+                Product = "HostStandIn",
+                releaseMarketVersion = "2025",
+            };
+            MigUtil.UserDataCacheFolder = Path.Combine(dataFolder, "UserDataCache");
+            MigUtil.ProductLanguageFolder = "en-US";
+            Environment.SetEnvironmentVariable("ACUD_PRODUCT", "ACAD");
+            using (var profiles = Registry.CurrentUser.CreateSubKey(productKey + @"\Profiles"))
+            {
+                profiles.SetValue("", "Default");
+                using (var general = profiles.CreateSubKey(@"Default\General Configuration"))
+                    general.SetValue("MenuFile", Path.Combine(roaming, "Support", "acad"));
+            }
+        }
     }
 }

@@ -10,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Autodesk.AutoCAD.ApplicationServices.Core;
-using Autodesk.AutoCAD.CustomMigrator;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Ribbon;
 using Autodesk.AutoCAD.Runtime;
@@ -101,25 +100,7 @@ static class HostRunner
     /// <summary>The host's folders, registry keys and product, and the installed update with its highlights.</summary>
     static void SetUpHost(string data)
     {
-        string roaming = Path.Combine(data, "Roaming");
-        Directory.CreateDirectory(Path.Combine(roaming, "Support"));
-        HostApplicationServices.Current = new HostApplicationServices
-        {
-            RoamableRootFolder = roaming,
-            UserRegistryProductRootKey = ProductKey,
-            MachineRegistryProductRootKey = ProductKey,
-            Product = "HostStandIn",
-            releaseMarketVersion = "2025",
-        };
-        MigUtil.UserDataCacheFolder = Path.Combine(data, "UserDataCache");
-        MigUtil.ProductLanguageFolder = "en-US";
-        Environment.SetEnvironmentVariable("ACUD_PRODUCT", "ACAD");
-        using (var profiles = Registry.CurrentUser.CreateSubKey(ProductKey + @"\Profiles"))
-        {
-            profiles.SetValue("", "Default");
-            using (var general = profiles.CreateSubKey(@"Default\General Configuration"))
-                general.SetValue("MenuFile", Path.Combine(roaming, "Support", "acad"));
-        }
+        HostApplicationServices.SetUp(data, ProductKey);
         using (var update = Registry.LocalMachine.CreateSubKey(RegistryRoot + @"\ACAD-8001\ProductInfo\HostStandIn 2025 Update 1"))
         {
             update.SetValue("SPNum", "1");
