@@ -29,7 +29,7 @@ namespace Tests
         /// <summary>The installed update, as the installer records it.</summary>
         public void Install(int update, string highlightsFile)
         {
-            using (var key = Registry.LocalMachine.CreateSubKey($@"{Root}\ACAD-8001\ProductInfo\HostStandIn 2025 Update {update}"))
+            using (var key = Autodesk.AutoCAD.Runtime.Registry.LocalMachine.CreateSubKey($@"{Root}\ACAD-8001\ProductInfo\HostStandIn 2025 Update {update}"))
             {
                 key.SetValue("SPNum", update.ToString());
                 key.SetValue("HighlightsFile", highlightsFile);
@@ -39,14 +39,14 @@ namespace Tests
         /// <summary>The sessions started so far; more than one means the user's first run is done.</summary>
         public void Sessions(int count)
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(UserKey + @"\MiniDump"))
+            using (var key = Autodesk.AutoCAD.Runtime.Registry.CurrentUser.CreateSubKey(UserKey + @"\MiniDump"))
                 key.SetValue("SessionStartCount", count);
         }
 
         /// <summary>The update state stored by the last session.</summary>
         public void StoredRevisions(int previous, int current)
         {
-            using (var key = Registry.CurrentUser.CreateSubKey(UpdateKey))
+            using (var key = Autodesk.AutoCAD.Runtime.Registry.CurrentUser.CreateSubKey(UpdateKey))
             {
                 key.SetValue("PreviousRevision", previous.ToString());
                 key.SetValue("CurrentRevision", current.ToString());

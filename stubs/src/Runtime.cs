@@ -83,13 +83,25 @@ namespace Autodesk.AutoCAD.Runtime
 
         public RegistryKey OpenSubKey(string name) => Wrap(key.OpenSubKey(name));
         public RegistryKey OpenSubKey(string name, bool writable) => Wrap(key.OpenSubKey(name, writable));
-        public RegistryKey CreateSubKey(string name) => Wrap(key.CreateSubKey(name));
-        public void DeleteSubKeyTree(string name) => key.DeleteSubKeyTree(name);
         /// <summary>
-        /// Mono keeps key names in lower case; they are given in upper case, as the host's product
-        /// keys (e.g. ACAD-8001:409) are written. Key names are case-insensitive.
+        /// Mono keeps key names in lower case: each created key's name as written is kept in a value
+        /// of its parent, so that GetSubKeyNames gives it back as the host's registry would.
         /// </summary>
-        public string[] GetSubKeyNames() => Array.ConvertAll(key.GetSubKeyNames(), name => name.ToUpperInvariant());
+        public RegistryKey CreateSubKey(string name)
+        {
+            var created = key.CreateSubKey(name);
+            var parent = key;
+            foreach (string segment in name.Split('\\'))
+            {
+                parent.SetValue(SpellingPrefix + segment.ToLowerInvariant(), segment);
+                parent = parent.OpenSubKey(segment, true);
+            }
+            return Wrap(created);
+        }
+
+        private const string SpellingPrefix = "KeyName ";
+        public void DeleteSubKeyTree(string name) => key.DeleteSubKeyTree(name);
+        public string[] GetSubKeyNames() => Array.ConvertAll(key.GetSubKeyNames(), name => key.GetValue(SpellingPrefix + name.ToLowerInvariant()) as string ?? name);
         public object GetValue(string name) => key.GetValue(name);
         public object GetValue(string name, object defaultValue) => key.GetValue(name, defaultValue);
 
