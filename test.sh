@@ -3,7 +3,7 @@
 # The registry that Mono keeps in files lives in a temporary folder for the run.
 set -uo pipefail
 cd "$(dirname "$0")"
-dotnet build tests/Tests.csproj -nologo -v q || exit 1
+dotnet build Plugins.slnx -nologo -v q || exit 1
 runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 tmp=$(mktemp -d)
 trap 'rm -rf "$tmp"' EXIT
