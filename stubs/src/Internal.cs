@@ -30,10 +30,8 @@ namespace Autodesk.AutoCAD.Internal
             leaveStartupCallbacks.Clear();
         }
 
-        /// <summary>Counts the reloads of the menus; the stand-in has no menus to rebuild.</summary>
-        public static int ReloadCount { get; private set; }
-
-        public static void ReloadMenus(string workspace, bool reloadPartials, bool reloadEnterprise) => ReloadCount++;
+        /// <summary>The stand-in shows no menus, so there is nothing to rebuild.</summary>
+        public static void ReloadMenus(string workspace, bool reloadPartials, bool reloadEnterprise) { }
     }
 
     /// <summary>The host's usage telemetry. Not operational here: nothing is sent.</summary>

@@ -226,10 +226,8 @@ namespace Autodesk.AutoCAD.Ribbon
         public event EventHandler TabLoaded;
         public event EventHandler TabActivated;
 
-        /// <summary>Counts the requests to build the hidden tabs; the stand-in's tabs are built at once.</summary>
-        public int InvisibleTabLoads { get; private set; }
-
-        public void LoadInvisibleTabContents() => InvisibleTabLoads++;
+        /// <summary>The stand-in's tabs are built with their content, so nothing is left to load.</summary>
+        public void LoadInvisibleTabContents() { }
 
         /// <summary>The host calls this when a tab's content is built; the tab is the sender.</summary>
         public void OnTabLoaded(RibbonTab tab) => TabLoaded?.Invoke(tab, EventArgs.Empty);

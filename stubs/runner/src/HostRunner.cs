@@ -56,10 +56,12 @@ static class HostRunner
             .ToDictionary(m => m.GetCustomAttribute<CommandMethodAttribute>().GlobalName, StringComparer.OrdinalIgnoreCase);
         Console.WriteLine("Commands: " + string.Join(", ", commands.Keys));
 
-        string line;
-        while (Prompt() && (line = Console.ReadLine()) != null)
+        while (true)
         {
-            line = line.Trim();
+            Console.Write("\nCommand: ");
+            string line = Console.ReadLine()?.Trim();
+            if (line == null)
+                break;
             if (line.Length == 0)
                 continue;
             if (!commands.TryGetValue(line, out MethodInfo command))
@@ -74,12 +76,6 @@ static class HostRunner
         foreach (var application in applications)
             Report("Terminate", () => application.Terminate());
         return 0;
-    }
-
-    static bool Prompt()
-    {
-        Console.Write("\nCommand: ");
-        return true;
     }
 
     /// <summary>Runs one step of the host's; an exception is reported and the host goes on.</summary>
