@@ -8,7 +8,7 @@ runner="$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net472/xunit.cons
 tmp=$(mktemp -d)
 trap 'rm -rf "$tmp"' EXIT
 mkdir -p "$tmp/home" "$tmp/machine"
-HOME="$tmp/home" MONO_REGISTRY_PATH="$tmp/machine" MONO_IOMAP=all \
+HOME="$tmp/home" MONO_REGISTRY_PATH="$tmp/machine" \
     mono "$runner" tests/bin/Debug/net48/Tests.dll -noshadow "$@" | tee "$tmp/out"
 status=${PIPESTATUS[0]}
 summary=$(grep -E "Total: [0-9]+, Errors: [0-9]+, Failed: [0-9]+" "$tmp/out" | tail -1)

@@ -152,6 +152,8 @@ namespace Tests
             string clean = Write(folder, "clean.cuix", DeliveredCui);
             Assert.Contains("No Error", new RibbonValidator(clean).ValidateCUIX());
             Assert.Contains("No Error", new CUIXValidator(clean).ValidateCUIX());
+            string editedToolbar = Write(folder, "toolbar.cuix", DeliveredCui.Replace("</RibbonRoot>", "</RibbonRoot><Toolbars><Toolbar ElementID='TB_Draw' UserVersion='1'/></Toolbars>"));
+            Assert.Contains("TB_Draw is marked as user modified", new CUIXValidator(editedToolbar).ValidateCUIX());
 
             string broken = Write(folder, "broken.cuix", DeliveredCui
                 .Replace("ElementID='B_Text' MenuMacroID='ID_Text' UpdateVersion='1'", "ElementID='B_Text' MenuMacroID='ID_Text' UpdateVersion='1' UserVersion='1'")

@@ -17,7 +17,7 @@ namespace Tests
         public const string UserKey = Root + @"\ACAD-8001:409";
 
         public string Folder { get; } = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "host_" + Guid.NewGuid().ToString("N"))).FullName;
-        public string UserSupport => Path.Combine(Folder, "Roaming", "Support");
+        public string UserSupport => Path.Combine(Folder, "roaming", "Support");
         public string CachedSupport => Path.Combine(Folder, "UserDataCache", "en-US", "Support");
 
         public TestHost()

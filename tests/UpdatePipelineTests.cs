@@ -17,8 +17,11 @@ namespace Tests
         public void Dispose()
         {
             host.Dispose();
+            Logger.StringBuilderInst = null;
             foreach (string file in Directory.GetFiles(Utils.GetGlobalUpdatePath()))
                 File.Delete(file);
+            if (Directory.Exists(Utils.GetLocalUpdatePath()))
+                Directory.Delete(Utils.GetLocalUpdatePath(), true);
         }
 
         private string Highlights()
@@ -86,7 +89,7 @@ namespace Tests
             return new LINMergeTask { ID = id, UpdateVersion = version, SourceFile = source, TargetFile = Path.Combine(host.UserSupport, "acad.lin") };
         }
 
-        private string LocalTaskFile => Path.Combine(host.Folder, "Roaming", "acad.task");
+        private string LocalTaskFile => Path.Combine(host.Folder, "roaming", "acad.task");
 
         private static void WriteGlobal(params SeamlessTask[] tasks)
         {
@@ -140,6 +143,35 @@ namespace Tests
 
             new Updater().Run(State(1, 0), "acad.task");
             Assert.False(File.Exists(LocalTaskFile));
+        }
+
+        [Fact]
+        public void AnUpdateMergesTheDeliveredMenuIntoTheUsersMenuAndWorkspace()
+        {
+            host.Install(2, Highlights());
+            host.Sessions(5);
+            host.StoredRevisions(1, 1);
+            // Update 2 as delivered: a new Annotate panel on a new tab, which the Drafting workspace gains.
+            CustomizationTests.Write(Directory.CreateDirectory(Utils.GetLocalUpdatePath()).FullName, "acad.cuix", CustomizationTests.UserCui
+                .Replace("</RibbonRoot>", "<RibbonPanelSource ElementID='P_Annotate' UpdateVersion='2'><RibbonRow ElementID='R_Annotate1' UpdateVersion='2'><RibbonCommandButton ElementID='B_Text' MenuMacroID='ID_Text' UpdateVersion='2'/></RibbonRow></RibbonPanelSource>" +
+                    "<RibbonTabSource ElementID='T_Annotate' UpdateVersion='2'><RibbonPanelSourceReference ElementID='PR_Annotate' PanelId='P_Annotate' UpdateVersion='2'/></RibbonTabSource></RibbonRoot>")
+                .Replace("Name='Drafting'", "Name='Drafting' UpdateVersion='2'")
+                .Replace("</WSRibbonRoot>", "<WSRibbonTabSourceReference ElementID='WST_Annotate' TabId='T_Annotate' UpdateVersion='2'><WSRibbonPanelSourceReference ElementID='WSP_Annotate' PanelId='P_Annotate' UpdateVersion='2'/></WSRibbonTabSourceReference></WSRibbonRoot>"));
+            string user = CustomizationTests.Write(host.UserSupport, "acad.cuix", CustomizationTests.UserCui);
+            WriteGlobal(new CUIMergeTask { ID = "004", UpdateVersion = 2 });
+            host.StartPlugin();
+            Logger.StringBuilderInst = new System.Text.StringBuilder();
+
+            new Updater().Run();
+
+            Assert.DoesNotContain("Merging failed", Logger.StringBuilderInst.ToString());
+            var cui = new Autodesk.AutoCAD.Customization.CustomizationSection(user);
+            Assert.NotNull(RibbonHelper.FindElement(cui, "B_Text"));
+            var tabs = cui.getWorkspace("Drafting").WorkspaceRibbonRoot.WorkspaceTabs.Cast<Autodesk.AutoCAD.Customization.WSRibbonTabSourceReference>().ToList();
+            Assert.Equal(new[] { "T_Home", "T_Annotate" }, tabs.Select(x => x.TabId).ToArray());
+            Assert.False(tabs[1].Show);
+            Assert.Equal(new[] { "P_Annotate" }, tabs[1].Panels.Cast<Autodesk.AutoCAD.Customization.WSRibbonPanelSourceReference>().Select(x => x.PanelId).ToArray());
+            Assert.Equal(new[] { "004" }, SeamlessTasks.Parse(LocalTaskFile).Tasks.Select(x => x.ID).ToArray());
         }
 
         [Fact]

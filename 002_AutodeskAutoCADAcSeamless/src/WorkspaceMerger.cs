@@ -131,11 +131,13 @@ namespace Autodesk.AutoCAD.AcSeamless
 							// if this tab does not exist in this workspace, we need to create it
 							if (targetTabReference == null)
 							{
-								// The new reference is owned by the source ribbon root and is
-								// never added to the target's tab list here. Only Panels.Add on it
-								// follows.
-								targetTabReference = new WSRibbonTabSourceReference(source.WorkspaceRibbonRoot);
+								// The new reference joins the target workspace; CopyFrom brings the
+								// source tab's panels, which are dropped so that the loop below adds
+								// this update's panels once and bumps their parents.
+								targetTabReference = new WSRibbonTabSourceReference(target.WorkspaceRibbonRoot);
 								targetTabReference.CopyFrom(tab);
+								targetTabReference.Panels.Clear();
+								target.WorkspaceRibbonRoot.WorkspaceTabs.Add(targetTabReference);
 								targetTabReference.ElementID = tab.ElementID;
 								// The tab stays hidden because the user never chose to show it.
 								targetTabReference.Show = false;		// we dont want it to show, likely end user didnt choose for it to be shown

@@ -1,6 +1,7 @@
 // Stand-in for the host's customization library (the host is the CAD program that loads the
 // plug-ins). It holds the element tree that the parts walk: the ribbon root with its panel, tab
-// and tab-selector sources and their items, and the workspaces with their tab and panel references.
+// and tab-selector sources and their items, the toolbars, and the workspaces with their tab and
+// panel references.
 // Files are read and written in a plain XML form of this stand-in's own (CustomizationFile.cs),
 // not in the host's file format. Only the members that the parts call.
 using System;
@@ -374,11 +375,22 @@ namespace Autodesk.AutoCAD.Customization
     {
         public string Name { get; set; }
         public RibbonRoot RibbonRoot { get; }
+        public ToolbarCollection Toolbars { get; }
 
-        internal MenuGroup(CustomizationSection section)
+        internal MenuGroup(CustomizationSection section, ToolbarCollection toolbars)
         {
             RibbonRoot = new RibbonRoot(section);
+            Toolbars = toolbars;
         }
+    }
+
+    public class Toolbar : CustomizationElement
+    {
+    }
+
+    public class ToolbarCollection : CustomizationCollection
+    {
+        internal ToolbarCollection(ElementBase owner) : base(owner) { }
     }
 
     public class WorkspaceCollection : CustomizationCollection
@@ -393,6 +405,7 @@ namespace Autodesk.AutoCAD.Customization
         public WorkspaceRibbonTabCollection() : base(null) { }
         internal WorkspaceRibbonTabCollection(ElementBase owner) : base(owner) { }
 
+        public void Add(WSRibbonTabSourceReference tab) => AddItem(tab);
         public void Remove(WSRibbonTabSourceReference tab) => InnerList.Remove(tab);
     }
 

@@ -6,6 +6,7 @@
 //         <RibbonRow ElementID="ID_Row1"><RibbonCommandButton ElementID="ID_Line" MenuMacroID="ID_Line"/></RibbonRow>
 //       </RibbonPanelSource>
 //     </RibbonRoot>
+//     <Toolbars><Toolbar ElementID="TB_Draw"/></Toolbars>
 //     <Workspaces><Workspace ElementID="WS1" Name="Drafting"><WSRibbonRoot>...</WSRibbonRoot></Workspace></Workspaces>
 //   </CustomizationSection>
 // Each element is named by its type and carries its values and revision (MajorVersion,
@@ -19,16 +20,16 @@ using System.Xml.Linq;
 
 namespace Autodesk.AutoCAD.Customization
 {
-    /// <summary>One customization file: its menu group's ribbon and its workspaces.</summary>
+    /// <summary>One customization file: its menu group's ribbon and toolbars, and its workspaces.</summary>
     public class CustomizationSection
     {
         private readonly string fileName;
-        private readonly WorkspaceRoot workspaceRoot;
+        private readonly SectionRoot sectionRoot;
 
         public static IHostServices HostServices { get; set; }
 
         public MenuGroup MenuGroup { get; }
-        public WorkspaceCollection Workspaces => workspaceRoot.Workspaces;
+        public WorkspaceCollection Workspaces => sectionRoot.Workspaces;
         public UIDTable UIDTable { get; }
 
         /// <summary>What could not be read from the file; null when it was read whole.</summary>
@@ -38,16 +39,16 @@ namespace Autodesk.AutoCAD.Customization
         public CustomizationSection(string fileName)
         {
             this.fileName = fileName;
-            MenuGroup = new MenuGroup(this);
-            workspaceRoot = new WorkspaceRoot(this);
+            sectionRoot = new SectionRoot(this);
+            MenuGroup = new MenuGroup(this, sectionRoot.Toolbars);
             UIDTable = new UIDTable(this);
 
             XElement root = XDocument.Load(fileName, LoadOptions.SetLineInfo).Root;
             MenuGroup.Name = (string)root.Attribute("MenuGroup");
             foreach (XElement child in root.Element("RibbonRoot")?.Elements() ?? Enumerable.Empty<XElement>())
                 Load(child, MenuGroup.RibbonRoot);
-            foreach (XElement child in root.Element("Workspaces")?.Elements() ?? Enumerable.Empty<XElement>())
-                Load(child, workspaceRoot);
+            foreach (XElement child in new[] { "Toolbars", "Workspaces" }.SelectMany(name => root.Element(name)?.Elements() ?? Enumerable.Empty<XElement>()))
+                Load(child, sectionRoot);
         }
 
         public Workspace getWorkspace(string name) => Workspaces.Cast<Workspace>().FirstOrDefault(x => x.Name == name);
@@ -58,15 +59,16 @@ namespace Autodesk.AutoCAD.Customization
             var root = new XElement("CustomizationSection",
                 MenuGroup.Name == null ? null : new XAttribute("MenuGroup", MenuGroup.Name),
                 new XElement("RibbonRoot", MenuGroup.RibbonRoot.ChildCollections.SelectMany(c => c.Cast<ElementBase>()).Select(CustomizationFile.Write)),
+                new XElement("Toolbars", MenuGroup.Toolbars.Cast<ElementBase>().Select(CustomizationFile.Write)),
                 new XElement("Workspaces", Workspaces.Cast<ElementBase>().Select(CustomizationFile.Write)));
             new XDocument(root).Save(fileName);
             return true;
         }
 
-        /// <summary>Every element of the ribbon and the workspaces, parents before their children.</summary>
+        /// <summary>Every element of the ribbon, the toolbars and the workspaces, parents before their children.</summary>
         internal IEnumerable<CustomizationElement> AllElements()
         {
-            var stack = new Stack<ElementBase>(new ElementBase[] { workspaceRoot, MenuGroup.RibbonRoot });
+            var stack = new Stack<ElementBase>(new ElementBase[] { sectionRoot, MenuGroup.RibbonRoot });
             while (stack.Count > 0)
             {
                 ElementBase element = stack.Pop();
@@ -98,21 +100,24 @@ namespace Autodesk.AutoCAD.Customization
                 Load(child, element);
         }
 
-        /// <summary>Holds the workspaces, so that they know their file.</summary>
-        private class WorkspaceRoot : ElementBase
+        /// <summary>Holds the toolbars and the workspaces, so that they know their file.</summary>
+        private class SectionRoot : ElementBase
         {
             private readonly CustomizationSection section;
+            public ToolbarCollection Toolbars { get; }
             public WorkspaceCollection Workspaces { get; }
 
-            public WorkspaceRoot(CustomizationSection section)
+            public SectionRoot(CustomizationSection section)
             {
                 this.section = section;
+                Toolbars = new ToolbarCollection(this);
                 Workspaces = new WorkspaceCollection(this);
             }
 
             public override CustomizationSection CustomizationSection => section;
-            internal override IEnumerable<CustomizationCollection> ChildCollections => new[] { Workspaces };
-            internal override CustomizationCollection CollectionFor(ElementBase child) => child is Workspace ? Workspaces : null;
+            internal override IEnumerable<CustomizationCollection> ChildCollections => new CustomizationCollection[] { Toolbars, Workspaces };
+            internal override CustomizationCollection CollectionFor(ElementBase child) =>
+                child is Toolbar ? Toolbars : child is Workspace ? (CustomizationCollection)Workspaces : null;
         }
     }
 

@@ -50,15 +50,19 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string releaseMarketVersion { get; set; }
 
         /// <summary>
-        /// What the host sets up when it starts: its folders under one data folder (Roaming with its
+        /// What the host sets up when it starts: its folders under one data folder (roaming with its
         /// Support folder, UserDataCache), its product and registry key (Root\ProdID:Lang) with a
-        /// Default profile whose menu is Roaming\Support\acad, the migrator's folders, and the
-        /// running product's name (ACAD) for the native userdata library.
+        /// Default profile whose menu is roaming\Support\acad, the migrator's folders, and the
+        /// running product's name (ACAD) for the native userdata library. The host's file system
+        /// ignores case and the plug-in lower-cases the profile's menu path, so here the data folder's
+        /// path is in lower case and the Support folder is also reached as support (a link).
         /// </summary>
         public static void SetUp(string dataFolder, string productKey)
         {
-            string roaming = Path.Combine(dataFolder, "Roaming");
+            string roaming = Path.Combine(dataFolder, "roaming");
             Directory.CreateDirectory(Path.Combine(roaming, "Support"));
+            if (!Directory.Exists(Path.Combine(roaming, "support")))
+                symlink("Support", Path.Combine(roaming, "support"));
             Current = new HostApplicationServices
             {
                 RoamableRootFolder = roaming,
@@ -77,5 +81,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     general.SetValue("MenuFile", Path.Combine(roaming, "Support", "acad"));
             }
         }
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        private static extern int symlink(string target, string linkPath);
     }
 }

@@ -29,7 +29,8 @@ static class HostRunner
             Console.Error.WriteLine("usage: HostRunner.exe PLUGIN.dll [DATA_FOLDER]");
             return 2;
         }
-        string data = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+        // By default the data folder beside the sources (stubs/runner/data), three up from bin/Debug/net48.
+        string data = Path.GetFullPath(args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "data"));
         SetUpHost(data);
         BuildUI();
 
