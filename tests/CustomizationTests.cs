@@ -90,6 +90,28 @@ namespace Tests
         }
 
         [Fact]
+        public void RibbonMergeGoesOnWhereTheDeliveredLayoutDiffersFromTheUsers()
+        {
+            // An old split button delivered again inside a new sub-panel, with a new separator and button.
+            string user = Write(folder, "acad.cuix", UserCui.Replace("<RibbonCommandButton ElementID='B_Move' MenuMacroID='ID_Move'/>", "<RibbonSplitButton ElementID='S_Copy'><RibbonCommandButton ElementID='B_Copy'/></RibbonSplitButton>"));
+            string delivered = Write(folder, "delivered.cuix", UserCui.Replace("<RibbonPanelSource ElementID='P_Modify'><RibbonRow ElementID='R_Modify1'><RibbonCommandButton ElementID='B_Move' MenuMacroID='ID_Move'/>",
+                "<RibbonPanelSource ElementID='P_Modify' UpdateVersion='1'><RibbonRow ElementID='R_Modify1' UpdateVersion='1'><RibbonRowPanel ElementID='RP_Array' UpdateVersion='1'><RibbonRow ElementID='R_Array' UpdateVersion='1'>" +
+                "<RibbonSplitButton ElementID='S_Copy' UpdateVersion='1'><RibbonCommandButton ElementID='B_Copy'/><RibbonSeparator ElementID='SEP_1' UpdateVersion='1'/><RibbonCommandButton ElementID='B_Array' UpdateVersion='1'/></RibbonSplitButton></RibbonRow></RibbonRowPanel>"));
+            Assert.Equal(CUIXMergeResult.OK, new RibbonMerger().MergeCUIX(delivered, user, 1, "acad.task"));
+            Assert.NotNull(RibbonHelper.FindElement(new CustomizationSection(user), "B_Array"));
+
+            // A top-level row delivered again, which the user keeps inside a sub-panel.
+            user = Write(folder, "acad.cuix", UserCui.Replace("<RibbonRow ElementID='R_Draw1'><RibbonCommandButton ElementID='B_Line' MenuMacroID='ID_Line'/></RibbonRow>",
+                "<RibbonRow ElementID='R_Outer'><RibbonRowPanel ElementID='RP_Draw'><RibbonRow ElementID='R_Draw1'><RibbonCommandButton ElementID='B_Line' MenuMacroID='ID_Line'/></RibbonRow></RibbonRowPanel></RibbonRow>"));
+            delivered = Write(folder, "delivered.cuix", UserCui.Replace("<RibbonPanelSource ElementID='P_Draw'><RibbonRow ElementID='R_Draw1'><RibbonCommandButton ElementID='B_Line' MenuMacroID='ID_Line'/>",
+                "<RibbonPanelSource ElementID='P_Draw' UpdateVersion='1'><RibbonRow ElementID='R_Draw1' UpdateVersion='1'><RibbonCommandButton ElementID='B_Line' MenuMacroID='ID_Line'/><RibbonCommandButton ElementID='B_Poly' MenuMacroID='ID_Pline' UpdateVersion='1'/>"));
+            Assert.Equal(CUIXMergeResult.OK, new RibbonMerger().MergeCUIX(delivered, user, 1, "acad.task"));
+            var cui = new CustomizationSection(user);
+            Assert.Same(RibbonHelper.FindElement(cui, "R_Draw1"), RibbonHelper.FindElement(cui, "B_Poly").Parent);
+            Assert.Same(RibbonHelper.FindElement(cui, "RP_Draw"), RibbonHelper.FindElement(cui, "R_Draw1").Parent);
+        }
+
+        [Fact]
         public void WorkspaceMergeAddsTheDeliveredPanelReferenceToTheTab()
         {
             string user = Write(folder, "acad.cuix", UserCui);
@@ -164,6 +186,10 @@ namespace Tests
             Assert.Contains("R_Draw2 has a child with null ElementID", report);
             Assert.Contains("R_Draw1 is a duplicated ElementID", report);
             Assert.DoesNotContain("No Error", report);
+
+            // An update row whose update separator comes before an original button.
+            string misordered = Write(folder, "misordered.cuix", DeliveredCui.Replace("<RibbonRow ElementID='R_Draw2' UpdateVersion='1'>", "<RibbonRow ElementID='R_Draw2' UpdateVersion='1'><RibbonSeparator ElementID='SEP_Draw' UpdateVersion='1'/><RibbonCommandButton ElementID='B_Circle'/>"));
+            Assert.Contains("SEP_Draw needs to be delivered at the end of the row", new RibbonValidator(misordered).ValidateCUIX());
 
             Assert.Equal("CUI load Failed.", new RibbonValidator(Path.Combine(folder, "missing.cuix")).ValidateCUIX());
         }

@@ -97,22 +97,18 @@ namespace Autodesk.AutoCAD.AcSeamless
 
                 RibbonControl ribbon = ComponentManager.Ribbon;
 
-                if (ribbon != null)
+                if (ribbon != null && ribbon.ActiveTab != null)
                 {
-                    // Throws if the ribbon has no active tab; the current tab is marked visited,
-                    // so it never animates.
+                    // The current tab is marked visited, so it never animates unless persistent
+                    // animations clear the set.
                     visitedTabs.Add(ribbon.ActiveTab.Id);
                 }
 
-                if (clearVisitedTabsDeferred)
-                {
-                    // Since this method may be called inside BeginTabAnimations, after EnablePersistentAnimations
-                    // is called, we need to clear the tab entries outside of the scope of this method
-                    // in order to satisfy a pre-animation-end check (e.g. [LeftMouseDown]).  Once cleared,
-                    // we can avoid this deferral.
-                    clearVisitedTabsDeferred = false;
-                }
-                else
+                // Since this method may be called inside BeginTabAnimations, after EnablePersistentAnimations
+                // is called, we need to clear the tab entries outside of the scope of this method
+                // in order to satisfy a pre-animation-end check (e.g. [LeftMouseDown]).  The flag
+                // stays set until BeginTabAnimations has done that clear.
+                if (!clearVisitedTabsDeferred)
                 {
                     DeserializeVisitedTabs();
                 }

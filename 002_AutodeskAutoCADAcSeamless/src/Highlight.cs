@@ -62,8 +62,8 @@ namespace Autodesk.AutoCAD.AcSeamless
         }
 
         /// <summary>
-        /// Stops after the first tick so the refresh runs once. It also unhooks itself, so a later
-        /// delayed refresh starts the timer with no handler attached.
+        /// Stops after the first tick so the refresh runs once per start. The handler stays hooked
+        /// for later delayed refreshes.
         /// </summary>
         private static void StartupDelayTimer_Tick(object sender, EventArgs e)
         {
@@ -71,7 +71,6 @@ namespace Autodesk.AutoCAD.AcSeamless
             if (timer != null)
             {
                 timer.Stop();
-                delayedRefreshTimer.Tick -= StartupDelayTimer_Tick;
                 RefreshHighlights();
             }
         }

@@ -54,8 +54,9 @@ namespace Autodesk.AutoCAD.AcSeamless
         private static DispatcherTimer tabLoadedTimer = null;
 
         /// <summary>
-        /// Tracks one WPF root type: the live root instance and, per control uid, the found control
-        /// and its adorner position. Weak references let closed windows be collected.
+        /// Tracks one WPF root type: the live root instance and, per control uid, the found control,
+        /// its adorner position and its last requested mode. Weak references let closed windows be
+        /// collected.
         /// </summary>
         class WPFHighlightData
         {
@@ -72,6 +73,10 @@ namespace Autodesk.AutoCAD.AcSeamless
                 get; set;
             }
             public Dictionary<string, Util.AdornerPosition> ControlHighlightPositions
+            {
+                get; set;
+            }
+            public Dictionary<string, HighlightMode> ControlHighlightModes
             {
                 get; set;
             }
@@ -571,9 +576,10 @@ namespace Autodesk.AutoCAD.AcSeamless
                     found |= SetStatusBarPaneHighlight(item, uid, mode);
                 }
                 PopupPane customizedItem = null;
+                bool foundInAdditionalItems = false;
                 foreach (Pane item in statusBar.AdditionalItems)
                 {
-                    found |= SetStatusBarPaneHighlight(item, uid, mode);
+                    foundInAdditionalItems |= SetStatusBarPaneHighlight(item, uid, mode);
                     PopupPane popupPane = item as PopupPane;
                     if (popupPane != null && popupPane.ItemsProvider is Autodesk.AutoCAD.Windows.CustomizationItemsProvider)
                     {
@@ -582,7 +588,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 }
                 // If the match is in a pane shown through the customization popup, the popup
                 // button is badged too, so the user can find the hidden item.
-                if (customizedItem != null && found)
+                if (customizedItem != null && foundInAdditionalItems)
                 {
                     customizedItem.Highlight = (mode == HighlightMode.NoHighlight ? HighlightMode.NoHighlight : HighlightMode.Animation);
                 }
@@ -697,6 +703,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                     RootInstance = null,
                     ControlInstances= new Dictionary<string, WeakReference<FrameworkElement>>(),
                     ControlHighlightPositions= new Dictionary<string, Util.AdornerPosition>(),
+                    ControlHighlightModes= new Dictionary<string, HighlightMode>(),
                 });
 
                 //find the UI loaded event
@@ -720,8 +727,8 @@ namespace Autodesk.AutoCAD.AcSeamless
                     EventManager.RegisterClassHandler(controlType, LoadedEvent, new RoutedEventHandler((sender, e) =>
                     {
                         FrameworkElement Instance = sender as FrameworkElement;
-                        // Keeps the first live instance. A new one replaces it only after the old
-                        // one has been collected.
+                        // The instance that loads last is kept. A new instance, such as a window
+                        // opened again, unbinds every uid so its controls are searched below.
                         if(registeredHighlightTypes[controlType].RootInstance == null)
                         {
                             registeredHighlightTypes[controlType].RootInstance = new WeakReference<FrameworkElement>(Instance);
@@ -729,9 +736,11 @@ namespace Autodesk.AutoCAD.AcSeamless
                         else
                         {
                             FrameworkElement ExistingInstance = null;
-                            if (!registeredHighlightTypes[controlType].RootInstance.TryGetTarget(out ExistingInstance))
+                            if (!registeredHighlightTypes[controlType].RootInstance.TryGetTarget(out ExistingInstance) || ExistingInstance != Instance)
                             {
                                 registeredHighlightTypes[controlType].RootInstance = new WeakReference<FrameworkElement>(Instance);
+                                foreach (string key in registeredHighlightTypes[controlType].ControlInstances.Keys.ToList())
+                                    registeredHighlightTypes[controlType].ControlInstances[key] = null;
                             }
                         }
                         // ToList is needed because entries are assigned during the loop. Only uids
@@ -744,9 +753,8 @@ namespace Autodesk.AutoCAD.AcSeamless
                                 if (ControlInstance != null)
                                 {
                                     registeredHighlightTypes[controlType].ControlInstances[key] = new WeakReference<FrameworkElement>(ControlInstance);
-                                    // Uses the mode captured on the first registration of this
-                                    // type, not the mode of later calls.
-                                    UIHighlighter.Highlight(ControlInstance, (mode != HighlightMode.NoHighlight), UIHighlighter.AdornerType.Text, registeredHighlightTypes[controlType].ControlHighlightPositions[key]);
+                                    // Uses the mode last requested for this uid.
+                                    UIHighlighter.Highlight(ControlInstance, (registeredHighlightTypes[controlType].ControlHighlightModes[key] != HighlightMode.NoHighlight), UIHighlighter.AdornerType.Text, registeredHighlightTypes[controlType].ControlHighlightPositions[key]);
                                 }
                             }
                         }
@@ -762,6 +770,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 registeredHighlightTypes[controlType].ControlInstances.Add(uid, null);
                 registeredHighlightTypes[controlType].ControlHighlightPositions.Add(uid, AdornerPos);
             }
+            registeredHighlightTypes[controlType].ControlHighlightModes[uid] = mode;
 
             //for beginning of the session when the dialog is already loaded, in this case, we need to try to set the highlight manually again.
             foreach (KeyValuePair<System.Type, WPFHighlightData> entry in registeredHighlightTypes)
@@ -778,9 +787,10 @@ namespace Autodesk.AutoCAD.AcSeamless
                             foreach(KeyValuePair<string, WeakReference<FrameworkElement>> item in entry.Value.ControlInstances)
                             {
                                 FrameworkElement ControlInstance = null;
+                                // Each bound control gets its own uid's last requested mode.
                                 if (item.Value.TryGetTarget(out ControlInstance))
                                 {
-                                    UIHighlighter.Highlight(ControlInstance, (mode != HighlightMode.NoHighlight), UIHighlighter.AdornerType.Text, entry.Value.ControlHighlightPositions[item.Key]);
+                                    UIHighlighter.Highlight(ControlInstance, (entry.Value.ControlHighlightModes[item.Key] != HighlightMode.NoHighlight), UIHighlighter.AdornerType.Text, entry.Value.ControlHighlightPositions[item.Key]);
                                 }
                             }
                         }
@@ -792,6 +802,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         entry.Value.RootInstance = null;
                         entry.Value.ControlInstances.Clear();
                         entry.Value.ControlHighlightPositions.Clear();
+                        entry.Value.ControlHighlightModes.Clear();
                     }
                 }
             }

@@ -511,7 +511,8 @@ namespace Autodesk.AutoCAD.AcSeamless
                     if (existingItem != null && existingItem is RibbonRow && parentOverride == null && fixRowContinue == true)
                     {
                         if (itemToAdd.Parent is RibbonPanelSource && 
-                            existingItem.Parent is RibbonPanelSource==false)
+                            existingItem.Parent is RibbonPanelSource==false &&
+                            WrapperRow != null)
                         {
                             existingItem = WrapperRow;
                             existingParent = existingItem.Parent as CustomizationElement;
@@ -639,12 +640,13 @@ namespace Autodesk.AutoCAD.AcSeamless
                 if (TargetUID_Original.Keys.Contains(itemToAdd.ElementID))
                 {
                     // A split button that already existed keeps the user's edits on itself and on
-                    // each child. Looking up the children assumes they all existed in the original
-                    // target too.
+                    // each child that existed in the original target too; new children come as
+                    // delivered.
                     targetSubItems.Add(PreserveUserChanges(TargetUID_Original[itemToAdd.ElementID] as RibbonItem, itemToAdd));
                     foreach (RibbonItem subItem in (itemToAdd as RibbonSplitButton).Items)
                     {
-                        PreserveUserChanges(TargetUID_Original[subItem.ElementID] as RibbonItem, subItem);
+                        if (TargetUID_Original.ContainsKey(subItem.ElementID))
+                            PreserveUserChanges(TargetUID_Original[subItem.ElementID] as RibbonItem, subItem);
                     }
                 }
                 else if (HasOldElements(itemToAdd))
@@ -1192,7 +1194,7 @@ namespace Autodesk.AutoCAD.AcSeamless
         /// </summary>
         static RibbonItem PreserveUserChanges(RibbonItem origItem, RibbonItem itemToAdd)
         {
-            if (origItem.Revision.UserVersion > 0)
+            if (origItem.Revision != null && origItem.Revision.UserVersion > 0)
             {
                 PropertyInfo origItemsProperty = origItem.GetType().GetProperty("Items");
                 if (origItemsProperty != null)

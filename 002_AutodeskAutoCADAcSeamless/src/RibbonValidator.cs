@@ -159,6 +159,7 @@ namespace Autodesk.AutoCAD.AcSeamless
         [ValidationMethod]
         private bool ValidateHelper_Subpanel(StringBuilder msgs)
         {
+            int msgsLength = msgs.Length;
             var elements = RibbonHelper.GetUpdateElements(CUISource);
 
             if (elements.Count > 0)
@@ -179,8 +180,8 @@ namespace Autodesk.AutoCAD.AcSeamless
                         {
                             // An UpdateVersion of 0 marks an item that is not an update, so only
                             // update row panels require their parent row to carry at least the
-                            // same version.
-                            if (item.Revision.UpdateVersion > 0 && (item.Parent as RibbonItem).Revision.UpdateVersion < item.Revision.UpdateVersion)
+                            // same version. A parent with no Revision is reported too.
+                            if (item.Revision.UpdateVersion > 0 && ((item.Parent as RibbonItem).Revision == null || (item.Parent as RibbonItem).Revision.UpdateVersion < item.Revision.UpdateVersion))
                                 msgs.AppendFormat("{0}'s Parent must share the same or larger Revision.\n", item.ElementID);
 
                             PropertyInfo prop = item.Parent.GetType().GetProperty("Items");
@@ -275,7 +276,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 }
             }
 
-            return string.IsNullOrEmpty(msgs.ToString());
+            return msgs.Length == msgsLength;
         }
 
         [ValidationMethod]
@@ -375,7 +376,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                             else
                             {
                                 //check for mixed update content - if the row is an update unless new processed panels are added to the row.
-                                var updatedElements = elements.Where(x => x.Revision.UpdateVersion > 0);
+                                var updatedElements = elements.Where(x => x.Revision != null && x.Revision.UpdateVersion > 0);
                                 // An update row that mixes in non-update elements is accepted only
                                 // through the split-button case below. Otherwise new items must go
                                 // into a new row.
@@ -402,7 +403,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                                             foreach (RibbonSplitButton dropDownItem in dropDowns)
                                             {
                                                 var dropDown = dropDownItem.Items.Cast<RibbonItem>();
-                                                if (dropDown.Where(y => y.Revision.UpdateVersion > 0).Count() == dropDown.Count())
+                                                if (dropDown.Where(y => y.Revision != null && y.Revision.UpdateVersion > 0).Count() == dropDown.Count())
                                                 {
                                                     foundValidElement = false;
                                                 }
@@ -502,12 +503,11 @@ namespace Autodesk.AutoCAD.AcSeamless
                     RibbonRow row = item as RibbonRow;
                     int index = 0;
                     List<RibbonItem> subpanels = new List<RibbonItem>();
+                    // The last update separator seen in the row, kept across its items.
+                    RibbonSeparator separator = null;
                     foreach (RibbonItem w in row.Items.Cast<RibbonItem>())
                     {
-                        RibbonSeparator separator = null;
-                        // The separator local is declared inside the loop, so it is null again on
-                        // every item.
-                        if (w.Revision.UpdateVersion > 0)
+                        if (w.Revision != null && w.Revision.UpdateVersion > 0)
                         {
                             index++;
                             if (w is RibbonSeparator)

@@ -44,8 +44,8 @@ namespace Autodesk.AutoCAD.AcSeamless
                         object data = serializer.Deserialize(fs);
                         var task = data as SeamlessTasks;
 
-                        // Throws if the root element has no SeamlessTask children, because Tasks
-                        // is then null and only InvalidOperationException is caught.
+                        // A root element with no SeamlessTask children gives an empty task list.
+                        task.Tasks = task.Tasks ?? new SeamlessTask[0];
                         foreach (var item in task.Tasks)
                         {
                             // TaskFileName is XmlIgnore, so it is rebuilt from the file name on
@@ -428,9 +428,9 @@ namespace Autodesk.AutoCAD.AcSeamless
                         {
                             if (regKey != null)
                             {
-                                // A missing value reads as "Default", which parses, so once the
-                                // key exists the serialized setting is never used.
-                                var val = regKey.GetValue("CUIXMergeBehavior", "Default");
+                                // A missing value reads as null, which does not parse, so the
+                                // serialized setting is used.
+                                var val = regKey.GetValue("CUIXMergeBehavior");
                                 CUIXMergeBehavior parsedEnum;
                                 if (Enum.TryParse((string)val, out parsedEnum))
                                 {
@@ -466,7 +466,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         {
                             if (regKey != null)
                             {
-                                var val = regKey.GetValue("CUIXMergeTarget", "Default");
+                                var val = regKey.GetValue("CUIXMergeTarget");
                                 CUIXMergeTarget parsedEnum;
                                 if (Enum.TryParse((string)val, out parsedEnum))
                                 {
@@ -563,7 +563,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             bool ret = true;
             // Running AdMigrator
             var adMigratorPath = Path.Combine(Utils.GetApplicationFolder(), "AdMigrator.exe");
-            Process migProcess = new Process();
+            using Process migProcess = new Process();
             // Paths are quoted so spaces survive; a path containing a quote would break the
             // argument string.
             migProcess.StartInfo = new ProcessStartInfo(adMigratorPath, $"/s /inplace /source \"{sourceCUIX}\" /target \"{targetCUIX}\"");
@@ -572,8 +572,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
             migProcess.StartInfo.UseShellExecute = false;
             migProcess.StartInfo.RedirectStandardError = true;
-            // This handler only fires after BeginErrorReadLine, which is never called here, so
-            // stderr is not logged.
+            // Each stderr line is logged; reading it as it comes keeps the pipe from filling up.
             migProcess.ErrorDataReceived += (sender, args) =>
             {
                 Logger.Log(3, args.Data);
@@ -581,6 +580,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 
             if (migProcess.Start())
             {
+                migProcess.BeginErrorReadLine();
                 // Waits without a timeout, and the exit code is ignored; the result only reflects
                 // whether the process started.
                 migProcess.WaitForExit();
@@ -646,9 +646,8 @@ namespace Autodesk.AutoCAD.AcSeamless
 
                 Logger.Log(2, $"Workspace Merge Started({sourceCUIX} -> {targetCUIX})");
                 WorkspaceMerger wMerger = new WorkspaceMerger();
-                // Combined with bitwise AND on the enum, which equals the workspace result only
-                // while OK is zero.
-                ret &= wMerger.MergeCUIX(sourceCUIX, targetCUIX, UpdateVersion);
+                // The ribbon result is OK here, so the workspace result is the merge result.
+                ret = wMerger.MergeCUIX(sourceCUIX, targetCUIX, UpdateVersion);
 
                 Logger.Log(2, $"AdMigrator Merge Started({sourceCUIX} -> {targetCUIX})");
                 RunMergeAdMigrator(sourceCUIX, targetCUIX);
@@ -694,9 +693,12 @@ namespace Autodesk.AutoCAD.AcSeamless
                             targetProfiles.Add(Tuple.Create(profile.MenuFile.ToLower(), profile.IsAutoCADProfile));
                         }
 
+                        String sourceTaskFile = SourceTaskFile;
+                        bool profileFailed = false;
                         foreach (var profile in targetProfiles)
                         {
                             String profilePathName = profile.Item1;
+                            SourceTaskFile = sourceTaskFile;
 
                             // Menu files stored without an extension are taken as .cuix.
                             if (String.IsNullOrEmpty(Path.GetExtension(profilePathName)))
@@ -724,8 +726,8 @@ namespace Autodesk.AutoCAD.AcSeamless
                                     if (bIsAutoCADOnly)
                                     {
                                         cuixPath = rootFile;
-                                        // SourceTaskFile stays set for every later profile in the
-                                        // loop, including vertical ones.
+                                        // Only for this profile; each profile starts from the
+                                        // caller's task file.
                                         SourceTaskFile = $"{Utils.GetRootProductName()}.task";
                                     }
                                     else if (profileName.Equals(productCUIXName))
@@ -741,7 +743,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                                 }
 
                                 // A failing profile is logged and the loop goes on to the next
-                                // one; ret keeps only the last result.
+                                // one; the merge fails if any profile failed.
                                 if (ret == CUIXMergeResult.ERROR)
                                 {
                                     throw new Exception("Internal Error while merging");
@@ -750,8 +752,11 @@ namespace Autodesk.AutoCAD.AcSeamless
                             catch (Exception e)
                             {
                                 Logger.LogAndAssert(2, $"[Seamless] Merging failed ({cuixPath}) -> ({profilePathName}): \n\t{e.Message}");
+                                profileFailed = true;
                             }
                         }
+                        if (profileFailed)
+                            ret = CUIXMergeResult.ERROR;
                         break;
                     }
 

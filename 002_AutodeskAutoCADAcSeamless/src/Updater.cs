@@ -75,10 +75,9 @@ namespace Autodesk.AutoCAD.AcSeamless
                                 // Clears read-only and other attributes so the rewrite does not
                                 // fail.
                                 System.IO.File.SetAttributes(localFilePath, System.IO.FileAttributes.Normal);
-                                // Safe only if localTasks parsed, which the earlier branch ensures
-                                // when the file exists with tasks. A file that exists but is empty
-                                // or unparseable makes localTasks.Tasks null and throws here,
-                                // which the catch logs.
+                                // A file that exists but is empty or unparseable records no tasks,
+                                // so it is rewritten with the new ones.
+                                localTasks = localTasks ?? new SeamlessTasks { Tasks = new SeamlessTask[0] };
                                 var newTasks = new List<SeamlessTask>(localTasks.Tasks);
                                 newTasks.AddRange(globalTasksList.Tasks);
                                 localTasks.Tasks = newTasks.ToArray();
@@ -151,8 +150,8 @@ namespace Autodesk.AutoCAD.AcSeamless
             {
                 if (Updates.CurrentProductUpdateState.HasValue)
                 {
-                    //check if they are different
-                    var baseVal = Updates.BaseProductUpdateState.Value;
+                    //check if they are different; a missing base state differs too
+                    var baseVal = Updates.BaseProductUpdateState;
                     if(!baseVal.Equals(Updates.CurrentProductUpdateState.Value))
                     {
                         // Falls back to "acad" when no product name is available.

@@ -54,7 +54,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 			string currentProfile = Application.GetSystemVariable("CPROFILE") as string;
 			string currentProfilePath = string.Format(@"{0}\Profiles\{1}\General Configuration", rootAcadPath, currentProfile);
 
-			RegistryKey currentProfileKey = Registry.CurrentUser.OpenSubKey(currentProfilePath);
+			using RegistryKey currentProfileKey = Registry.CurrentUser.OpenSubKey(currentProfilePath);
 			if (currentProfileKey != null)
 			{
 				string cuixFilePath = currentProfileKey.GetValue("MenuFile") as string;

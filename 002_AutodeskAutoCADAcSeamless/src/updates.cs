@@ -313,15 +313,15 @@ namespace Autodesk.AutoCAD.AcSeamless
                     if (updateState.UpdateRegistry)
                     {
                         var productHKCU = GetProductUpdateHKCU(updateState.ProdInfo.productRootKey);
-                        // This returns rather than continues, so products after this one in the
-                        // dictionary get no registry write in this pass.
+                        // Only this product's registry writes are skipped; the products after it
+                        // are still handled.
                         if (productHKCU == null)
-                            return;
+                            continue;
 
                         using (var registry = Utils.OpenRegistry(productHKCU, true))
                         {
                             if (registry == null)
-                                return;
+                                continue;
 
                             // This is a first highlight with nothing in range to show. Previous is
                             // moved up to current and the flag is cleared, so later sessions do
@@ -391,9 +391,9 @@ namespace Autodesk.AutoCAD.AcSeamless
                                 return;
                             }
                             // The "as string" cast yields null when the stored value is not a
-                            // string, including the int default 0. In that case line 374 falls
-                            // back to the per-product CurrentRevision.
-                            var profileCurrRevision = currentProfile.GetValue(String.Concat("CurrentRevision[", productData.Value.ProdID, "]"), 0) as string;
+                            // string, including the int default 0, or when the current profile's
+                            // key cannot be opened. The per-product CurrentRevision is then used.
+                            var profileCurrRevision = currentProfile?.GetValue(String.Concat("CurrentRevision[", productData.Value.ProdID, "]"), 0) as string;
 
                             var isFirstUpdate = registry.GetValue(UPDATES_IS_FIRST_UPDATE);
                             var lastUpdate = registry.GetValue(UPDATES_LAST_UPDATE_DATETIME);
@@ -445,7 +445,8 @@ namespace Autodesk.AutoCAD.AcSeamless
                 }
             }
 
-            IsFirstUpdate = state.IsFirstHighlight;
+            // Any product with a first update makes this a first update.
+            IsFirstUpdate |= state.IsFirstHighlight;
             // Missing or unparsable stored revisions collapse to a baseline at the installed
             // revision. Nothing is highlighted and the baseline is written on the next highlight
             // pass.
