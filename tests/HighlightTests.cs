@@ -162,6 +162,50 @@ namespace Tests
         }
 
         [Fact]
+        public void ADelayedRefreshRunsEachTimeItIsAsked()
+        {
+            host.StartPlugin();
+            int refreshed = 0;
+            EventHandler count = (s, e) => refreshed++;
+            Highlight.HighlightRefreshed += count;
+            Highlight.RefreshHighlightsDelayed(10);
+            RunDispatcher(300);
+            Highlight.RefreshHighlightsDelayed(10);
+            RunDispatcher(300);
+            Highlight.HighlightRefreshed -= count;
+
+            Assert.Equal(2, refreshed);
+        }
+
+        /// <summary>The host starts afresh: no tab has been seen in this process yet.</summary>
+        private static void FreshVisitedTabs() =>
+            typeof(BadgeAnimationsManager).GetField("visitedTabs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+
+        [Fact]
+        public void AtStartTheActiveTabAnimatesWithPersistentAnimationsAndAMissingActiveTabIsNoFault()
+        {
+            InstallUpdateWithHighlights();
+            host.StartPlugin();
+            BadgeAnimationsManager.BeginTabAnimations("Insert");
+            BadgeAnimationsManager.EndTabAnimations();
+            AcSeamless.SeamlessObj.Terminate();
+            host.StartPlugin();
+
+            FreshVisitedTabs();
+            ComponentManager.Ribbon.ActiveTab = null;
+            BadgeAnimationsManager.BeginAnimations();
+            BadgeAnimationsManager.EndAnimations();
+            Assert.True(BadgeAnimationsManager.IsTabVisited("Insert"));
+
+            FreshVisitedTabs();
+            ComponentManager.Ribbon.ActiveTab = home;
+            BadgeAnimationsManager.EnablePersistentAnimations();
+            Assert.True(BadgeAnimationsManager.BeginTabAnimations("Home"));
+            BadgeAnimationsManager.EndTabAnimations();
+            BadgeAnimationsManager.DisablePersistentAnimations();
+        }
+
+        [Fact]
         public void VisitedTabsAreKeptInTheUpdateStateAndReadBack()
         {
             InstallUpdateWithHighlights();

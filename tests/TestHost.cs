@@ -27,9 +27,9 @@ namespace Tests
         }
 
         /// <summary>The installed update, as the installer records it.</summary>
-        public void Install(int update, string highlightsFile)
+        public void Install(int update, string highlightsFile, string product = "ACAD-8001")
         {
-            using (var key = Autodesk.AutoCAD.Runtime.Registry.LocalMachine.CreateSubKey($@"{Root}\ACAD-8001\ProductInfo\HostStandIn 2025 Update {update}"))
+            using (var key = Autodesk.AutoCAD.Runtime.Registry.LocalMachine.CreateSubKey($@"{Root}\{product}\ProductInfo\HostStandIn 2025 Update {update}"))
             {
                 key.SetValue("SPNum", update.ToString());
                 key.SetValue("HighlightsFile", highlightsFile);
@@ -44,9 +44,9 @@ namespace Tests
         }
 
         /// <summary>The update state stored by the last session.</summary>
-        public void StoredRevisions(int previous, int current)
+        public void StoredRevisions(int previous, int current, string product = "ACAD-8001")
         {
-            using (var key = Autodesk.AutoCAD.Runtime.Registry.CurrentUser.CreateSubKey(UpdateKey))
+            using (var key = Autodesk.AutoCAD.Runtime.Registry.CurrentUser.CreateSubKey($@"{Root}\Update\{product}"))
             {
                 key.SetValue("PreviousRevision", previous.ToString());
                 key.SetValue("CurrentRevision", current.ToString());

@@ -54,6 +54,23 @@ namespace Tests
         }
 
         [Fact]
+        public void AFirstUpdateOfOneProductIsKeptBesideAnUnchangedOneAndWithoutAProfileKey()
+        {
+            host.Install(3, Highlights());
+            host.Install(1, Highlights(), "ACAD-8002");
+            host.Sessions(5);
+            host.StoredRevisions(2, 2);
+            host.StoredRevisions(1, 1, "ACAD-8002");
+            Registry.CurrentUser.DeleteSubKeyTree(TestHost.UserKey + @"\Profiles");
+
+            var updates = new Updates();
+
+            Assert.True(updates.IsFirstUpdate);
+            Assert.Equal(new[] { "300" }, updates.HighlightItems.Select(x => x.Id).ToArray());
+            Assert.Equal(3u, updates.ProductUpdateStates[ProductKey].UpdatesCurrRevValue);
+        }
+
+        [Fact]
         public void AFirstRunGetsABaselineAndNothingHighlighted()
         {
             host.Install(2, Highlights());
@@ -125,6 +142,33 @@ namespace Tests
             new Updater().Run(State(1, 2), "acad.task");
 
             Assert.False(File.Exists(LocalTaskFile));
+        }
+
+        [Fact]
+        public void ALocalTaskFileWithNoTasksGetsTheNewOnes()
+        {
+            File.WriteAllText(Path.Combine(host.UserSupport, "acad.lin"), "*MINE,Mine\nA,1,-1\n");
+            WriteGlobal(LinTask("002", 2, true));
+            File.WriteAllText(LocalTaskFile, "<SeamlessTasks/>");
+
+            new Updater().Run(State(1, 2), "acad.task");
+
+            Assert.Equal(new[] { "002" }, SeamlessTasks.Parse(LocalTaskFile).Tasks.Select(x => x.ID).ToArray());
+        }
+
+        [Fact]
+        public void ADerivedProductWithoutABaseProductStateRunsItsOwnPass()
+        {
+            string derivedKey = TestHost.Root + @"\ACAD-8002:409";
+            Autodesk.AutoCAD.DatabaseServices.HostApplicationServices.SetUp(host.Folder, derivedKey);
+            Environment.SetEnvironmentVariable("ACUD_PRODUCT", "ACADE");
+            host.Install(1, Highlights(), "ACAD-8002");
+            host.StartPlugin();
+            Assert.False(Updates.CurrentUserFirstRunDone);
+
+            new Updater().Run();
+
+            Assert.True(Updates.CurrentUserFirstRunDone);
         }
 
         [Fact]
@@ -213,15 +257,18 @@ namespace Tests
             host.Install(1, Highlights());
             host.StoredRevisions(1, 1);
             host.StartPlugin();
-            var task = new CUIMergeTask { MergeBehavior = CUIMergeTask.CUIXMergeBehavior.ProductRoamableOnly };
+            var task = new CUIMergeTask { MergeBehavior = CUIMergeTask.CUIXMergeBehavior.ProductRoamableOnly, MergeTarget = CUIMergeTask.CUIXMergeTarget.CurrentProfileOnly };
+            // The key holds no merge values yet: the task's own settings stand.
+            Assert.Equal(CUIMergeTask.CUIXMergeBehavior.ProductRoamableOnly, task.MergeBehavior);
+            Assert.Equal(CUIMergeTask.CUIXMergeTarget.CurrentProfileOnly, task.MergeTarget);
             using (var key = Registry.CurrentUser.CreateSubKey(TestHost.UpdateKey))
             {
                 key.SetValue("CUIXMergeBehavior", "ProductNameOnly");
-                key.SetValue("CUIXMergeTarget", "CurrentProfileOnly");
+                key.SetValue("CUIXMergeTarget", "Default");
             }
 
             Assert.Equal(CUIMergeTask.CUIXMergeBehavior.ProductNameOnly, task.MergeBehavior);
-            Assert.Equal(CUIMergeTask.CUIXMergeTarget.CurrentProfileOnly, task.MergeTarget);
+            Assert.Equal(CUIMergeTask.CUIXMergeTarget.Default, task.MergeTarget);
 
             AcSeamless.SeamlessObj.Terminate();
             Assert.Equal(CUIMergeTask.CUIXMergeBehavior.ProductRoamableOnly, task.MergeBehavior);

@@ -101,7 +101,13 @@ namespace Autodesk.AutoCAD.Runtime
 
         private const string SpellingPrefix = "KeyName ";
         public void DeleteSubKeyTree(string name) => key.DeleteSubKeyTree(name);
-        public string[] GetSubKeyNames() => Array.ConvertAll(key.GetSubKeyNames(), name => key.GetValue(SpellingPrefix + name.ToLowerInvariant()) as string ?? name);
+        /// <summary>The names as written, in name order as the host's registry lists them (Mono lists them in no set order).</summary>
+        public string[] GetSubKeyNames()
+        {
+            string[] names = Array.ConvertAll(key.GetSubKeyNames(), name => key.GetValue(SpellingPrefix + name.ToLowerInvariant()) as string ?? name);
+            Array.Sort(names, StringComparer.OrdinalIgnoreCase);
+            return names;
+        }
         public object GetValue(string name) => key.GetValue(name);
         public object GetValue(string name, object defaultValue) => key.GetValue(name, defaultValue);
 
