@@ -182,30 +182,6 @@ namespace Tests
             typeof(BadgeAnimationsManager).GetField("visitedTabs", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
 
         [Fact]
-        public void AtStartTheActiveTabAnimatesWithPersistentAnimationsAndAMissingActiveTabIsNoFault()
-        {
-            InstallUpdateWithHighlights();
-            host.StartPlugin();
-            BadgeAnimationsManager.BeginTabAnimations("Insert");
-            BadgeAnimationsManager.EndTabAnimations();
-            AcSeamless.SeamlessObj.Terminate();
-            host.StartPlugin();
-
-            FreshVisitedTabs();
-            ComponentManager.Ribbon.ActiveTab = null;
-            BadgeAnimationsManager.BeginAnimations();
-            BadgeAnimationsManager.EndAnimations();
-            Assert.True(BadgeAnimationsManager.IsTabVisited("Insert"));
-
-            FreshVisitedTabs();
-            ComponentManager.Ribbon.ActiveTab = home;
-            BadgeAnimationsManager.EnablePersistentAnimations();
-            Assert.True(BadgeAnimationsManager.BeginTabAnimations("Home"));
-            BadgeAnimationsManager.EndTabAnimations();
-            BadgeAnimationsManager.DisablePersistentAnimations();
-        }
-
-        [Fact]
         public void VisitedTabsAreKeptInTheUpdateStateAndReadBack()
         {
             InstallUpdateWithHighlights();
@@ -215,11 +191,24 @@ namespace Tests
 
             AcSeamless.SeamlessObj.Terminate();
             host.StartPlugin();
+            // Read back at the next start, even while the ribbon has no active tab yet.
+            FreshVisitedTabs();
+            ComponentManager.Ribbon.ActiveTab = null;
+            BadgeAnimationsManager.BeginAnimations();
+            BadgeAnimationsManager.EndAnimations();
+            Assert.True(BadgeAnimationsManager.IsTabVisited("Insert"));
+
             BadgeAnimationsManager.EnablePersistentAnimations();
             Assert.False(BadgeAnimationsManager.IsTabVisited("Insert"));
-
             Assert.True(BadgeAnimationsManager.DeserializeVisitedTabs());
             Assert.True(BadgeAnimationsManager.IsTabVisited("Insert"));
+
+            // Persistent animations asked for before any tab was seen: the active tab animates too.
+            FreshVisitedTabs();
+            ComponentManager.Ribbon.ActiveTab = home;
+            Assert.True(BadgeAnimationsManager.BeginTabAnimations("Home"));
+            BadgeAnimationsManager.EndTabAnimations();
+            BadgeAnimationsManager.DisablePersistentAnimations();
         }
     }
 }
