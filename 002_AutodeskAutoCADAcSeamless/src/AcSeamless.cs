@@ -67,11 +67,11 @@ namespace Autodesk.AutoCAD.AcSeamless
                             int.TryParse(environmentVariable, out num);
                             value = (num > 0);
                         }
-                        AcSeamless.debugMode = new bool?(value);
+                        AcSeamless.debugMode = value;
                     }
                     else
                     {
-                        AcSeamless.debugMode = new bool?(false);
+                        AcSeamless.debugMode = false;
                     }
                 }
                 return AcSeamless.debugMode.Value;
@@ -240,7 +240,7 @@ namespace Autodesk.AutoCAD.AcSeamless
         /// </summary>
         private void HelpButton_Initialized(object sender, EventArgs e)
         {
-            ((RibbonItem)ComponentManager.HelpButton).Initialized -= HelpButton_Initialized;
+            ComponentManager.HelpButton.Initialized -= HelpButton_Initialized;
             OnHelpButtonInitialized();
         }
 

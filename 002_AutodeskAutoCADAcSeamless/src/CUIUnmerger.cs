@@ -76,8 +76,8 @@ namespace Autodesk.AutoCAD.AcSeamless
                         }
 
                         var unmerger = new CUIUnmerger();
-                        uint PrevRev = (uint)(updState.UpdatesPrevRevValue.HasValue ? updState.UpdatesPrevRevValue.Value : 0);
-                        uint CurrRev = (uint) (updState.UpdatesCurrRevValue.HasValue ? updState.UpdatesCurrRevValue.Value : 0);
+                        uint PrevRev = updState.UpdatesPrevRevValue.HasValue ? updState.UpdatesPrevRevValue.Value : 0;
+                        uint CurrRev = updState.UpdatesCurrRevValue.HasValue ? updState.UpdatesCurrRevValue.Value : 0;
 
                         // Counts down, so the newest update is removed first; with Prev 5 and Curr
                         // 2 this runs revisions 5, 4 and 3. Equal or lower Prev does nothing.
@@ -137,7 +137,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             if (items != null)
             {
                 //Need to copy the list here as we are removing items from the collection here..will get invalid as the indexes are off
-                var recurseItems = from x in items.Cast<RibbonItem>().ToList() where x.Revision.UpdateVersion == (long)revertVersion select x;
+                var recurseItems = from x in items.Cast<RibbonItem>().ToList() where x.Revision.UpdateVersion == revertVersion select x;
                 foreach (var i in recurseItems)
                 {
                     if (RecurseUnmergeRibbon(i, revertVersion))
@@ -183,10 +183,10 @@ namespace Autodesk.AutoCAD.AcSeamless
             // handled.
             foreach (var item in updates.Where(x => RibbonMerger.IsRibbonSourceType(x) && 
                                                         x.Revision != null && 
-                                                        x.Revision.UpdateVersion == (long)revertVersion && 
+                                                        x.Revision.UpdateVersion == revertVersion && 
                                                         x.Revision.UpdateSource == taskFileName))
             {
-                if (RecurseUnmergeRibbon(item as RibbonItem, revertVersion))
+                if (RecurseUnmergeRibbon(item, revertVersion))
                 {
                     if (item is RibbonPanelSource)
                         CUI.MenuGroup.RibbonRoot.RibbonPanelSources.Remove((item as RibbonPanelSource));
@@ -230,20 +230,20 @@ namespace Autodesk.AutoCAD.AcSeamless
             foreach(Workspace ws in CUI.Workspaces)
             {
                 if (ws.Revision != null &&
-                    ws.Revision.UpdateVersion == (long)revertVersion &&
+                    ws.Revision.UpdateVersion == revertVersion &&
                     ws.Revision.UpdateSource == taskFileName)
                 {
                     updates.Add(ws);
                     foreach (WSRibbonTabSourceReference tab in ws.WorkspaceRibbonRoot?.WorkspaceTabs ?? new WorkspaceRibbonTabCollection())
                     {
                         if (tab.Revision != null &&
-                            tab.Revision.UpdateVersion == (long)revertVersion &&
+                            tab.Revision.UpdateVersion == revertVersion &&
                             tab.Revision.UpdateSource == taskFileName)
                         {
                             updates.Add(tab);
                             foreach (WSRibbonPanelSourceReference panel in tab.Panels ?? new WorkspaceRibbonPanelCollection())
                             {
-                                if (panel.Revision.UpdateVersion == (long)revertVersion)
+                                if (panel.Revision.UpdateVersion == revertVersion)
                                 {
                                     updates.Add(panel);
                                 }

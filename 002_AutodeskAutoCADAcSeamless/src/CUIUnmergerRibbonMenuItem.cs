@@ -13,9 +13,9 @@ namespace Autodesk.AutoCAD.AcSeamless
         bool RunUnmergeRibbonMenuItem(uint revertVersion, string taskFileName)
         {
             var splitButtons = RibbonHelper.RecurseCUIElements(CUI, x => x is RibbonSplitButton).Cast<RibbonSplitButton>();
-            foreach (var splitButton in splitButtons.Where(x => x.Revision == null || x.Revision.UpdateVersion < (long)revertVersion))
+            foreach (var splitButton in splitButtons.Where(x => x.Revision == null || x.Revision.UpdateVersion < revertVersion))
             {
-                foreach (var item in splitButton.Items.Cast<RibbonItem>().Where(x => x.Revision != null && x.Revision.UpdateVersion == (long)revertVersion).ToList())
+                foreach (var item in splitButton.Items.Cast<RibbonItem>().Where(x => x.Revision != null && x.Revision.UpdateVersion == revertVersion).ToList())
                 {
                     splitButton.Items.Remove(item);
                     Logger.Log(Logger.LOGLEVEL.LOGTRACE, string.Format("{0} of type {1} removed from {2}.", item.ElementID, item.GetType().ToString(), splitButton.ElementID));

@@ -175,7 +175,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 {
                     var collection = property.GetValue(item.Parent) as RibbonItemCollection;
                     if (collection != null)
-                        collection.Remove(item as RibbonItem);
+                        collection.Remove(item);
                 }
             }
         }
@@ -197,13 +197,13 @@ namespace Autodesk.AutoCAD.AcSeamless
                     {
                         if (collection.Count == 0)
                         {
-                            RemoveSelfFromParent(item as RibbonItem);
+                            RemoveSelfFromParent(item);
                             return true;
                         }
                     }
                     else
                     {
-                        RemoveSelfFromParent(item as RibbonItem);
+                        RemoveSelfFromParent(item);
                         return true;
                     }
                 }

@@ -57,7 +57,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 UpdateElements = RibbonHelper.GetUpdateElements(CUISource, null, null).Cast<RibbonItem>().ToList();
                 foreach (RibbonItem item in UpdateElements)
                 {
-                    if (((VersionableElement)item).Revision.UpdateVersion == updateVersion && IsRibbonSourceType(item))
+                    if (item.Revision.UpdateVersion == updateVersion && IsRibbonSourceType(item))
                     {
                         // WrapperRow holds per-source state, so it is reset for each source. A row
                         // from one panel must never wrap content of another panel.
@@ -734,7 +734,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                     }
                 }
 
-                UpdateRevision(itemToAdd, (itemToAdd as RibbonItem).Revision.UpdateVersion, updateSource);
+                UpdateRevision(itemToAdd, itemToAdd.Revision.UpdateVersion, updateSource);
             }
             else if (itemToAdd is RibbonRow)
             {
@@ -948,7 +948,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                         }
                     }
                 }
-                UpdateRevision(itemToAdd, (itemToAdd as RibbonItem).Revision.UpdateVersion, updateSource);
+                UpdateRevision(itemToAdd, itemToAdd.Revision.UpdateVersion, updateSource);
             }
             else
             {
@@ -1393,18 +1393,18 @@ namespace Autodesk.AutoCAD.AcSeamless
         /// </summary>
         static string[] GetFramingElementIDs<T>(RibbonItem a, RibbonItemsCollectionBase<T> sourceCollection) where T : RibbonItem
         {
-            int idx = sourceCollection.IndexOf(((CustomizationElement)a).ElementID);
+            int idx = sourceCollection.IndexOf(a.ElementID);
             string prev = null;
             string next = null;
 
             if (idx > 0)
             {
-                prev = ((CustomizationElement)sourceCollection[idx - 1]).ElementID;
+                prev = sourceCollection[idx - 1].ElementID;
             }
 
             if (idx < sourceCollection.Count - 1)
             {
-                next = ((CustomizationElement)sourceCollection[idx + 1]).ElementID;
+                next = sourceCollection[idx + 1].ElementID;
             }
             return (new string[] { prev, next });
         }
