@@ -252,7 +252,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                                     var platformType = CipUtils.Instance().getMacroString("ACCIP_ATTRIBUTE_SEAMLESS_HIGHLIGHT_STATE");
                                     // The telemetry value is the new state and the time since the
                                     // last update, for example "On:2.03:00:00".
-                                    var platformVal = string.Format($@"{highlightState}:{DateTime.Now - Updates.CurrentProductUpdateState.Value.LastUpdate.Value}");
+                                    var platformVal = $@"{highlightState}:{DateTime.Now - Updates.CurrentProductUpdateState.Value.LastUpdate.Value}";
                                     var platformAttributes = new Dictionary<string, string>
                                 {
                                         {

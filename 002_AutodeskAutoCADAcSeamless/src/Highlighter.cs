@@ -370,8 +370,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             bool foundInSlideOutPanel = false;
             foreach (RibbonItem item in source.SlideOutPanelItemsView)
             {
-                bool isItemFound = SetPanelItemsHighlight(item, uid, mode);
-                foundInSlideOutPanel |= isItemFound;
+                foundInSlideOutPanel |= SetPanelItemsHighlight(item, uid, mode);
             }
             found |= foundInSlideOutPanel;
             // NoHighlight resets both panel flags without checking for a match. Clearing any uid

@@ -82,8 +82,7 @@ namespace Autodesk.AutoCAD.AcSeamless
 				if (filePath == null)
 					newPath = Path.Combine(Path.GetTempPath(), string.Format("SeamlessMerge_{0}.log", System.DateTime.Now.Ticks.ToString()));
                 
-                string writePath = newPath;
-				File.WriteAllText(writePath, StringBuilderInst == null ? "No log history - Can mean no merge occurred." : StringBuilderInst.ToString());
+				File.WriteAllText(newPath, StringBuilderInst == null ? "No log history - Can mean no merge occurred." : StringBuilderInst.ToString());
             }
             catch (Exception)
             {

@@ -1041,14 +1041,13 @@ namespace Autodesk.AutoCAD.AcSeamless
         /// </summary>
         private void AddOrUpdateRibbonOtherSources(RibbonItem itemToAdd, RibbonItem existingItem, int updateVersion, string updateSource)
         {
-            int updateVersion1 = updateVersion;
             PropertyInfo ItemProperty = itemToAdd.GetType().GetProperty("Items");
             if (ItemProperty == null)
             {
                 if (existingItem.CustomizationSection == CUITarget)
                 {
                     IdConstantCopy(itemToAdd, existingItem);
-                    UpdateRevision(existingItem, updateVersion1, updateSource);
+                    UpdateRevision(existingItem, updateVersion, updateSource);
                     Logger.Log(3, string.Format("CUI Merge - RibbonItem {0} updated", existingItem.ElementID));
                 }                
             }
@@ -1057,7 +1056,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 CustomizationCollection newItems = ItemProperty.GetValue(itemToAdd) as CustomizationCollection;
                 CustomizationCollection existingItems = ItemProperty.GetValue(existingItem) as CustomizationCollection;
                 MethodInfo addMethod = existingItems.GetType().GetMethod("Add");
-                foreach (RibbonItem updateItem in newItems.Cast<RibbonItem>().Where(x => x.Revision!=null && x.Revision.UpdateVersion == updateVersion1))
+                foreach (RibbonItem updateItem in newItems.Cast<RibbonItem>().Where(x => x.Revision!=null && x.Revision.UpdateVersion == updateVersion))
                 {
                     RibbonItem existingSubItem = existingItems.Cast<RibbonItem>().FirstOrDefault(x => x.ElementID.Equals(updateItem.ElementID));
                     if (existingSubItem == null)
@@ -1068,17 +1067,17 @@ namespace Autodesk.AutoCAD.AcSeamless
                             addMethod.Invoke(existingItems, new object[] { clone });
                         }
                         IdConstantCopy(updateItem, clone);
-                        UpdateRevision(clone, updateVersion1, updateSource);
+                        UpdateRevision(clone, updateVersion, updateSource);
                         Logger.Log(3, string.Format("CUI Merge - RibbonItem {0} added", clone.ElementID));
                     }
                     else
                     {
-                        AddOrUpdateRibbonOtherSources(updateItem, existingSubItem, updateVersion1, updateSource);
+                        AddOrUpdateRibbonOtherSources(updateItem, existingSubItem, updateVersion, updateSource);
                         IdConstantCopy(updateItem, existingSubItem);
                         Logger.Log(3, string.Format("CUI Merge - RibbonItem {0} updated", existingItem.ElementID));
                     }
                 }
-                UpdateRevision(existingItem, updateVersion1, updateSource);
+                UpdateRevision(existingItem, updateVersion, updateSource);
             }
         }
         internal static bool IsRibbonSourceType(CustomizationElement elem)

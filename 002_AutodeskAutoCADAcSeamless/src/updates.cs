@@ -84,8 +84,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             {
                 if (AcSeamless.SeamlessObj != null)
                 {
-                    string seamlessRootKey = null;
-                    var regKeyParts = Utils.SplitProductRegistryKey(seamlessRootKey);
+                    var regKeyParts = Utils.SplitProductRegistryKey(null);
                     if (regKeyParts != null)
                     {
                         string key = String.Format("{0}\\{1}", regKeyParts.Value.Root, regKeyParts.Value.ProdID);
@@ -101,8 +100,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             {
                 if (AcSeamless.SeamlessObj != null && value.HasValue)
                 {
-                    string seamlessRootKey = null;
-                    var regKeyParts = Utils.SplitProductRegistryKey(seamlessRootKey);
+                    var regKeyParts = Utils.SplitProductRegistryKey(null);
                     if (regKeyParts != null)
                     {
                         string key = String.Format("{0}\\{1}", regKeyParts.Value.Root, regKeyParts.Value.ProdID);
@@ -124,8 +122,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             {
                 if (AcSeamless.SeamlessObj != null)
                 {
-                    string seamlessRootKey = null;
-                    var regKeyParts = Utils.SplitProductRegistryKey(seamlessRootKey);
+                    var regKeyParts = Utils.SplitProductRegistryKey(null);
                     if (regKeyParts != null)
                     {
                         string key = String.Format("{0}\\{1}", regKeyParts.Value.Root, regKeyParts.Value.AutoCADProdID);
@@ -204,8 +201,7 @@ namespace Autodesk.AutoCAD.AcSeamless
         {
             try
             {
-                string seamlessRootKey = null;
-                var regKeyParts = Utils.SplitProductRegistryKey(seamlessRootKey);
+                var regKeyParts = Utils.SplitProductRegistryKey(null);
                 if (regKeyParts != null)
                 {
                     return String.Format("{0}\\{1}\\{2}", regKeyParts.Value.Root, regKeyParts.Value.ProdID, UPDATESFOLDER);

@@ -27,7 +27,7 @@ namespace Autodesk.AutoCAD.AcSeamless.NativeMethods
 		public static string GetProductName()
 		{
 			StringBuilder sb = new StringBuilder(100);
-			UInt32 retVal = acudGetCurrentProduct(sb, 100);
+			acudGetCurrentProduct(sb, 100);
 			return sb.ToString();
 		}
 
