@@ -541,8 +541,8 @@ namespace Autodesk.AutoCAD.AcSeamless
                 ret = rMerger.MergeCUIX(SourceFile, TargetFile, UpdateVersion, SourceTaskFile);
             }
 
-            // Workspace merge still runs after SKIPPED or ALREADY_MERGED, and its result replaces
-            // the ribbon result.
+            // Workspace merge still runs after SKIPPED, which also stands for already merged, and
+            // its result replaces the ribbon result.
             if (ret != CUIXMergeResult.ERROR)
             {
                 WorkspaceMerger wMerger = new WorkspaceMerger();
@@ -638,7 +638,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 ret = rMerger.MergeCUIX(sourceCUIX, targetCUIX, UpdateVersion, SourceTaskFile);
                 // Any non-OK ribbon result ends the merge, so workspace and AdMigrator run only
                 // after a fresh ribbon merge.
-                if (ret != 0)
+                if (ret != CUIXMergeResult.OK)
                 {
                     Logger.Log(2, "Ribbon merge ended with error or has already been merged.");
                     return ret;
