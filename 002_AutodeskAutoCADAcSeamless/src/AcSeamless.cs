@@ -125,9 +125,9 @@ namespace Autodesk.AutoCAD.AcSeamless
 
             // Read before the state is overwritten below. Afterwards the command origin can no
             // longer be told apart.
-            var bInitByHandler = (this.SeamlessState == AcSeamless.InitState.INIT_BY_COMMAND);
+            var bInitByCommand = (this.SeamlessState == AcSeamless.InitState.INIT_BY_COMMAND);
 
-            if (!bInitByHandler)
+            if (!bInitByCommand)
                 WaitForDebuggerAttach();
 
             try
@@ -140,7 +140,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 this.ProductUpdateInfo = new Updates();
                 this.UpdaterInstance = new Updater();
 
-                if (!bInitByHandler)
+                if (!bInitByCommand)
                 {
                     this.UpdaterInstance.Run();
                 }
@@ -169,7 +169,7 @@ namespace Autodesk.AutoCAD.AcSeamless
                 // With nothing to highlight on a normal load, hooks are undone again. Terminate
                 // must run while the state is still past NOT_INIT, or it would do nothing; the
                 // state is reset only afterwards.
-                if (SeamlessObj.ProductUpdateInfo.HighlightItems.Count == 0 && !bInitByHandler)
+                if (SeamlessObj.ProductUpdateInfo.HighlightItems.Count == 0 && !bInitByCommand)
                 {
                     this.Terminate();
                     SeamlessState = AcSeamless.InitState.NOT_INIT;

@@ -144,11 +144,11 @@ namespace Autodesk.AutoCAD.AcSeamless
                     {
                         // Removing a child changes the parent's user version, so it is read first
                         // and written back afterwards.
-                        var aV = item.Revision != null ? item.Revision.UserVersion : 0;
+                        var userVersion = item.Revision != null ? item.Revision.UserVersion : 0;
                         items.RemoveAt(items.IndexOf(i.ElementID));
                         if(item.Revision != null)
                         {
-                            item.Revision.SerializedUserVersion = aV;
+                            item.Revision.SerializedUserVersion = userVersion;
                         }
 
                         Logger.Log(Logger.LOGLEVEL.LOGTRACE, string.Format("{0} of type {1} removed.", i.ElementID, i.GetType().ToString()));

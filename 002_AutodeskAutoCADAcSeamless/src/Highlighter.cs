@@ -494,26 +494,26 @@ namespace Autodesk.AutoCAD.AcSeamless
         /// </summary>
         public static HighlightMode GetHighlightModeFromReason(bool isActive, string Reason)
         {
-            HighlightMode hightlight = HighlightMode.NoHighlight;
+            HighlightMode mode = HighlightMode.NoHighlight;
             if (isActive)
             {
                 if (string.IsNullOrEmpty(Reason))
                 {
-                    hightlight = HighlightMode.Highlight;
+                    mode = HighlightMode.Highlight;
                 }
                 else
                 {
                     try
                     {
-                        hightlight = (HighlightMode)Enum.Parse(typeof(HighlightMode), Reason);
+                        mode = (HighlightMode)Enum.Parse(typeof(HighlightMode), Reason);
                     }
                     catch (Exception)
                     {
-                        hightlight = HighlightMode.Highlight;
+                        mode = HighlightMode.Highlight;
                     }
                 }
             }
-            return hightlight;
+            return mode;
         }
 
         private static bool SetItemHighlightById(Autodesk.Windows.RibbonItem item, string uid, HighlightMode mode)

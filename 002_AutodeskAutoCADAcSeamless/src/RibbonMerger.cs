@@ -39,10 +39,10 @@ namespace Autodesk.AutoCAD.AcSeamless
                 CUITarget = new CustomizationSection(dstFile);
                 if (CUISource == null || CUITarget == null) { Logger.Log(3, "CUI load Failed."); return (CUIXMergeResult.SKIPPED); }
 
-                var AnonTarget = RibbonHelper.GetUpdateElements(CUITarget, updateVersion, updateSource);
+                var mergedTargetElements = RibbonHelper.GetUpdateElements(CUITarget, updateVersion, updateSource);
                 // Any element already stamped with this version and source means the merge was
                 // done before. Skipping keeps a repeated run from adding duplicates.
-                if (AnonTarget.Count > 0) { Logger.Log(3, "Target CUIX already merged."); return (CUIXMergeResult.SKIPPED); }
+                if (mergedTargetElements.Count > 0) { Logger.Log(3, "Target CUIX already merged."); return (CUIXMergeResult.SKIPPED); }
 
                 // Snapshot of the target before any change, keyed by element ID. Later steps use
                 // it to tell the user's pre-existing elements from newly delivered ones.
@@ -151,9 +151,9 @@ namespace Autodesk.AutoCAD.AcSeamless
                         if (subItem is RibbonRow)
                         {
                             RibbonRow checkRow = subItem as RibbonRow;
-                            foreach (RibbonItem fPanel in RibbonHelper.Flatten(checkRow))
+                            foreach (RibbonItem flatItem in RibbonHelper.Flatten(checkRow))
                             {
-                                if (fPanel is AbstractRibbonSubPanel)
+                                if (flatItem is AbstractRibbonSubPanel)
                                 {
                                     // A row already holding a sub-panel or a large button is
                                     // reused as the wrapper. This avoids nesting a new row panel
@@ -163,10 +163,10 @@ namespace Autodesk.AutoCAD.AcSeamless
                                 }
                                 else
                                 {
-                                    PropertyInfo styleProperty = fPanel.GetType().GetProperty("ButtonStyle");
+                                    PropertyInfo styleProperty = flatItem.GetType().GetProperty("ButtonStyle");
                                     if (styleProperty != null)
                                     {
-                                        var styleVal = styleProperty.GetValue(fPanel);
+                                        var styleVal = styleProperty.GetValue(flatItem);
                                         if (styleVal != null)
                                         {
                                             RibbonButtonStyle buttonStyleVal = (RibbonButtonStyle)styleVal;
@@ -255,14 +255,14 @@ namespace Autodesk.AutoCAD.AcSeamless
                                 if (item is RibbonRow)
                                 {
                                     RibbonRow itemAsRibbonRow = item as RibbonRow;
-                                    foreach (var subItems in itemAsRibbonRow.Items)
+                                    foreach (var rowItem in itemAsRibbonRow.Items)
                                     {
-                                        if (subItems is AbstractRibbonSubPanel)
+                                        if (rowItem is AbstractRibbonSubPanel)
                                         {
                                             // Sub-panels found in rows are taken out here and
                                             // added after the new row panel. This keeps row panels
                                             // from being nested inside the wrapper panel.
-                                            existingPanelRows.Add(subItems as AbstractRibbonSubPanel);
+                                            existingPanelRows.Add(rowItem as AbstractRibbonSubPanel);
                                         }
                                     }
                                     foreach (var panelRow in existingPanelRows)
@@ -784,30 +784,30 @@ namespace Autodesk.AutoCAD.AcSeamless
                             }
 
                             List<AbstractRibbonSubPanel> existingPanelRows = new List<AbstractRibbonSubPanel>();
-                            List<RibbonRow> rowsToAdd = new List<RibbonRow>();
+                            List<RibbonRow> emptyRows = new List<RibbonRow>();
                             foreach (var subItem in newPanel.Items)
                             {
                                 if (subItem is RibbonRow)
                                 {
-                                    RibbonRow itemAsRibbonRow2 = subItem as RibbonRow;
-                                    foreach (var subItems2 in itemAsRibbonRow2.Items)
+                                    RibbonRow subRow = subItem as RibbonRow;
+                                    foreach (var subRowItem in subRow.Items)
                                     {
-                                        if (subItems2 is AbstractRibbonSubPanel)
+                                        if (subRowItem is AbstractRibbonSubPanel)
                                         {
-                                            existingPanelRows.Add(subItems2 as AbstractRibbonSubPanel);
+                                            existingPanelRows.Add(subRowItem as AbstractRibbonSubPanel);
                                         }
                                     }
                                     foreach (var panelRow in existingPanelRows)
                                     {
-                                        itemAsRibbonRow2.Items.Remove(panelRow);
+                                        subRow.Items.Remove(panelRow);
                                     }
-                                    if (itemAsRibbonRow2.Items.Count == 0)
+                                    if (subRow.Items.Count == 0)
                                     {
-                                        rowsToAdd.Add(itemAsRibbonRow2);
+                                        emptyRows.Add(subRow);
                                     }
                                 }
                             }
-                            foreach (var row in rowsToAdd)
+                            foreach (var row in emptyRows)
                             {
                                 newPanel.Items.Remove(row);
                             }
@@ -1308,10 +1308,10 @@ namespace Autodesk.AutoCAD.AcSeamless
         }
         static bool IsInSlideOut(RibbonItem a)
         {
-            RibbonPanelSource p1 = (a is RibbonPanelSource ? a : RibbonHelper.FindParent<RibbonPanelSource>(a)) as RibbonPanelSource;
+            RibbonPanelSource panel = (a is RibbonPanelSource ? a : RibbonHelper.FindParent<RibbonPanelSource>(a)) as RibbonPanelSource;
             // Only the first panel break counts. A panel with no break has no slide-out, so every
             // item is in the main area.
-            RibbonPanelBreak sep = RibbonHelper.FindElement<RibbonPanelBreak>(p1.Items).FirstOrDefault();
+            RibbonPanelBreak sep = RibbonHelper.FindElement<RibbonPanelBreak>(panel.Items).FirstOrDefault();
             if (sep == null)
                 return false;
 
@@ -1320,7 +1320,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             {
                 // Items is looked up by element ID here, so a direct child of the panel ends the
                 // walk.
-                if (p1.Items[current.ElementID] != null)
+                if (panel.Items[current.ElementID] != null)
                     break;
 
                 current = current.Parent as RibbonItem;
@@ -1329,7 +1329,7 @@ namespace Autodesk.AutoCAD.AcSeamless
             // True only when the top-level entry holding the item sits after the first panel
             // break, i.e. in the slide-out. The walk up stops at the first ancestor listed
             // directly in the panel's Items.
-            return p1.Items.IndexOf(current) > p1.Items.IndexOf(sep);
+            return panel.Items.IndexOf(current) > panel.Items.IndexOf(sep);
         }
         /// <summary>
         /// True when any direct child has an older revision than the container. This is taken as a

@@ -366,10 +366,10 @@ namespace Autodesk.AutoCAD.AcSeamless
                             // contents. A non-update row may not hide update items.
                             if (row.Revision == null || row.Revision.UpdateVersion == 0)
                             {
-                                var nonUpdates = elements.Where(x => x.Revision != null && x.Revision.UpdateVersion > 0);
-                                if (nonUpdates.Count() > 0)
+                                var updatedItems = elements.Where(x => x.Revision != null && x.Revision.UpdateVersion > 0);
+                                if (updatedItems.Count() > 0)
                                 {
-                                    msgs.AppendFormat("{0} is not marked for update but contains {1} updated items\n", row.ElementID, nonUpdates.Count());
+                                    msgs.AppendFormat("{0} is not marked for update but contains {1} updated items\n", row.ElementID, updatedItems.Count());
                                     IsValid = false;
                                 }
                             }

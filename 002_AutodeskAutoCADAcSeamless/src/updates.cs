@@ -373,10 +373,10 @@ namespace Autodesk.AutoCAD.AcSeamless
                 bool initSucceeded = false;
                 if (registry != null)
                 {
-                    var hasPrevRevision = registry.GetValue(UPDATES_PREV_REV_KEY);
-                    var hasCurrRevision = registry.GetValue(UPDATES_CURR_REV_KEY);
+                    var prevRevision = registry.GetValue(UPDATES_PREV_REV_KEY);
+                    var currRevision = registry.GetValue(UPDATES_CURR_REV_KEY);
                     
-                    if (hasPrevRevision != null && hasCurrRevision != null)
+                    if (prevRevision != null && currRevision != null)
                     {
                         using (var currentProfile = Utils.OpenRegistry(GetCurrentProfileKey()))
                         {
@@ -396,10 +396,10 @@ namespace Autodesk.AutoCAD.AcSeamless
                             var visitedData = registry.GetValue(UPDATES_VISITED_TABS, null);
                             try
                             {
-                                if(hasPrevRevision != null)
-                                    state.UpdatesPrevRevValue = Convert.ToUInt32(hasPrevRevision);
-                                if (hasCurrRevision != null)
-                                    state.UpdatesCurrRevValue = Convert.ToUInt32(profileCurrRevision ?? hasCurrRevision);
+                                if(prevRevision != null)
+                                    state.UpdatesPrevRevValue = Convert.ToUInt32(prevRevision);
+                                if (currRevision != null)
+                                    state.UpdatesCurrRevValue = Convert.ToUInt32(profileCurrRevision ?? currRevision);
                                 state.IsFirstHighlight = isFirstUpdate == null ? false : Convert.ToBoolean(isFirstUpdate);
                                 if (lastUpdate != null)
                                     state.LastUpdate = DateTime.Parse((string)lastUpdate);
@@ -523,10 +523,10 @@ namespace Autodesk.AutoCAD.AcSeamless
         {
             try
             {
-                string productMinidumpKey = HostApplicationServices.Current.UserRegistryProductRootKey;
-                if (!string.IsNullOrEmpty(productMinidumpKey))
+                string userProductRootKey = HostApplicationServices.Current.UserRegistryProductRootKey;
+                if (!string.IsNullOrEmpty(userProductRootKey))
                 {
-                    using (var registry = Utils.OpenRegistry(productMinidumpKey + "\\MiniDump"))
+                    using (var registry = Utils.OpenRegistry(userProductRootKey + "\\MiniDump"))
                     {
                         if (registry != null)
                         {
