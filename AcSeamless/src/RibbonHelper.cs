@@ -45,13 +45,13 @@ namespace Autodesk.AutoCAD.AcSeamless
         {
             // The object cast lets a generic type test compile against RibbonItem; items not of
             // type T are dropped, never cast.
-            return (from x in items.Cast<RibbonItem>() where x is T select (T)(object)x).Cast<T>();
+            return from x in items.Cast<RibbonItem>() where x is T select (T)(object)x;
             
         }
 
         public static IEnumerable<T> FindElement<T>(IEnumerable<RibbonItem> items)
         {
-            return (from x in items where x is T select (T)(object)x).Cast<T>();
+            return from x in items where x is T select (T)(object)x;
         }
         /// <summary>
         /// Walks up from the parent, so the item itself is never returned even when it is a T;
